@@ -146,17 +146,21 @@ namespace UnityEngine
         internal void Encapsulate(Vector3 p) { var a = Vector3.Min(min, p); var b = Vector3.Max(max, p); center = (a + b) * .5f; extents = (b - a) * .5f; }
         public void Encapsulate(Bounds o) { Encapsulate(o.min); Encapsulate(o.max); }
         /// <summary>Slab test; a ray starting inside hits at distance 0.</summary>
-        public bool IntersectRay(Ray ray, out float distance)
+        public bool IntersectRay(Ray ray, out float distance) => Slab(ray.origin, ray.direction, float.PositiveInfinity, out distance, out _);
+        /// <summary>Distance along dir to the entry face (axis -1 when the start is inside), within max.</summary>
+        internal bool Slab(Vector3 origin, Vector3 dir, float maxDistance, out float near, out int axis)
         {
-            float near = 0f, far = float.PositiveInfinity; distance = 0f;
+            near = 0f; axis = -1; float far = maxDistance;
             for (int i = 0; i < 3; i++)
             {
-                if (Math.Abs(ray.direction[i]) < 1e-8f) { if (ray.origin[i] < min[i] || ray.origin[i] > max[i]) return false; continue; }
-                float t1 = (min[i] - ray.origin[i]) / ray.direction[i], t2 = (max[i] - ray.origin[i]) / ray.direction[i];
-                near = Math.Max(near, Math.Min(t1, t2)); far = Math.Min(far, Math.Max(t1, t2));
+                if (Math.Abs(dir[i]) < 1e-8f) { if (origin[i] < min[i] || origin[i] > max[i]) return false; continue; }
+                float t1 = (min[i] - origin[i]) / dir[i], t2 = (max[i] - origin[i]) / dir[i];
+                if (t1 > t2) { var t = t1; t1 = t2; t2 = t; }
+                if (t1 > near) { near = t1; axis = i; }
+                far = Math.Min(far, t2);
                 if (near > far) return false;
             }
-            distance = near; return true;
+            return true;
         }
     }
 

@@ -95,7 +95,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => !destroyed && enabled && gameObject.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour { internal bool awoken, started; }
+    public class MonoBehaviour : Behaviour { internal bool started; }
 
     public class Transform : Component
     {
@@ -147,7 +147,7 @@ namespace UnityEngine
             Objects.ToList().Where(g => g.activeInHierarchy).SelectMany(g => g.components).Where(c => !c.destroyed).ToList();
         internal static void Added(Component c)
         {
-            if (c is MonoBehaviour m) { if (Running) Call(m, "Awake"); else pendingAwake.Add(m); m.awoken = true; }
+            if (c is MonoBehaviour m) { if (Running) Call(m, "Awake"); else pendingAwake.Add(m); }
         }
         public static bool Running { get; set; } = true;
         internal static void Destroy(Object o)

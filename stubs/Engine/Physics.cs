@@ -37,14 +37,8 @@ namespace UnityEngine
         }
         public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
     }
-    public class BoxCollider : Collider
-    {
-        internal override Bounds Local => new Bounds(Vector3.zero, Vector3.one);
-    }
-    public class SphereCollider : Collider
-    {
-        internal override Bounds Local => new Bounds(Vector3.zero, Vector3.one);
-    }
+    public class BoxCollider : Collider { }
+    public class SphereCollider : Collider { }
     public class CapsuleCollider : Collider
     {
         internal override Bounds Local => new Bounds(Vector3.zero, new Vector3(1f, 2f, 1f));
@@ -163,16 +157,8 @@ namespace UnityEngine
         /// <summary>Slab test of a ray against a box; a start inside gives distance 0.</summary>
         private static bool Cast(Bounds b, Vector3 origin, Vector3 dir, float max, out RaycastHit hit)
         {
-            hit = default; float near = 0f, far = max; int axis = -1;
-            for (int i = 0; i < 3; i++)
-            {
-                if (Math.Abs(dir[i]) < 1e-8f) { if (origin[i] < b.min[i] || origin[i] > b.max[i]) return false; continue; }
-                float t1 = (b.min[i] - origin[i]) / dir[i], t2 = (b.max[i] - origin[i]) / dir[i];
-                if (t1 > t2) { var t = t1; t1 = t2; t2 = t; }
-                if (t1 > near) { near = t1; axis = i; }
-                far = Math.Min(far, t2);
-                if (near > far) return false;
-            }
+            hit = default;
+            if (!b.Slab(origin, dir, max, out float near, out int axis)) return false;
             hit.distance = near; hit.point = origin + dir * near;
             var n = Vector3.zero; if (axis >= 0) n[axis] = -Math.Sign(dir[axis]); else n = -dir;
             hit.normal = n; return true;
