@@ -640,7 +640,7 @@ namespace VelriRix
             // its own position around the target.
             bool combatMove = combat.Active && combat.Target != null && !stay && !recall;
             Vector3 actorGoal = combatMove ? Ground(combat.PositionFor(slot, bots.Count)) : ownerGoal;
-            Vector3 taskGoal; bool taskMove = !stay && !recall && worker.Destination(owner, bot, localSlot, localCount, out taskGoal);
+            Vector3 taskGoal = default; bool taskMove = !stay && !recall && worker.Destination(owner, bot, localSlot, localCount, out taskGoal);
             if (taskMove) actorGoal = taskGoal;
             // When a task owns the body but has no goal this frame, the bot holds its spot rather
             // than drifting back to the owner.

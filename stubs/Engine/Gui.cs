@@ -33,7 +33,9 @@ namespace UnityEngine
         public static void Press(KeyCode k) { if (held.Add(k)) down.Add(k); }
         public static void Release(KeyCode k) { held.Remove(k); }
         internal static void EndFrame() { down.Clear(); }
-        private static bool GetKey(KeyCode k) => held.Contains(k);
+        /// <summary>Where the host put the mouse, in pixels from the screen's bottom left.</summary>
+        public static Vector3 mousePosition { get; set; }
+        public static bool GetKey(KeyCode k) => held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
