@@ -128,7 +128,8 @@ namespace VelriRix
         internal static bool Clear(Vector3 a, Vector3 b, Transform owner, Transform ignore, float radius)
         {
             Vector3 delta = b - a; float length = delta.magnitude;
-            foreach (RaycastHit hit in Physics.SphereCastAll(a, radius, length > .0001f ? delta / length : Vector3.down, length, ~0, QueryTriggerInteraction.Ignore))
+            if (length < .0001f) return true;
+            foreach (RaycastHit hit in Physics.SphereCastAll(a, radius, delta / length, length, ~0, QueryTriggerInteraction.Ignore))
             {
                 if (hit.collider == null || Skip(hit.transform, owner, ignore)) continue;
                 if (hit.distance <= 0f && Vector3.Dot(hit.collider.ClosestPoint(a) - a, delta) <= 0f) continue;
