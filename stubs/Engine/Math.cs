@@ -174,7 +174,7 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = (float)Math.PI, Infinity = float.PositiveInfinity;
-        internal const float Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
+        public const float Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
         public static float Abs(float v) => Math.Abs(v);
         public static float Min(float a, float b) => a < b ? a : b; public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b; public static int Max(int a, int b) => a > b ? a : b;
