@@ -92,7 +92,7 @@ namespace VelriRix
             if (!Ground(from + Vector3.ClampMagnitude(delta, speed * Time.deltaTime), owner, out Vector3 ground) ||
                 !Segment(from, ground, owner, body, clearance, true))
             { Block(target); route = null; return false; }
-            next = ground + Vector3.up * .08f;
+            next = ground;
             return true;
         }
 
@@ -139,8 +139,9 @@ namespace VelriRix
         }
 
         /// <summary>
-        /// The nearest upward-facing static surface from 1.1 above the point to 1.9 below it;
-        /// loose physics objects and the owner are not ground. With none, ground is the point.
+        /// The nearest upward-facing static surface from 1.1 above the point to 1.9 below it, lifted
+        /// 0.08 to where a companion stands; loose physics objects and the owner are not ground.
+        /// With none, ground is the point.
         /// </summary>
         internal static bool Ground(Vector3 point, Transform owner, out Vector3 ground)
         {
@@ -149,7 +150,7 @@ namespace VelriRix
             {
                 if (hit.collider == null || OwnerCollider(hit.transform, owner) || hit.normal.y < .6f ||
                     (hit.rigidbody != null && !hit.rigidbody.isKinematic) || hit.distance >= best) continue;
-                best = hit.distance; ground = hit.point;
+                best = hit.distance; ground = hit.point + Vector3.up * .08f;
             }
             return best < float.PositiveInfinity;
         }

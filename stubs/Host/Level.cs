@@ -111,7 +111,14 @@ public static class Level
         foreach (var a in Object.FindObjectsOfType(typeof(PlayerAvatar)).Cast<PlayerAvatar>())
             yield return "player " + a.name + " " + At(a.transform.position) + " health " + a.playerHealth.health + "/" + a.playerHealth.maxHealth;
         foreach (var g in objects.Where(g => g.name.StartsWith("VelriRix_") && g.transform.parent == null))
-            yield return "companion " + g.name + " " + At(g.transform.position) + " size " + g.transform.localScale.x.ToString("0.00");
+        {
+            var parts = g.GetComponentsInChildren<Transform>(true);
+            string On(string part) => parts.Any(t => t.name == part && t.gameObject.activeInHierarchy) ? " " + part.ToLower() : "";
+            var paints = g.GetComponentsInChildren<Renderer>().SelectMany(r => r.sharedMaterials).Select(m => m.color).Distinct()
+                .Select(c => c.r.ToString("0.00") + "/" + c.g.ToString("0.00") + "/" + c.b.ToString("0.00"));
+            yield return "companion " + g.name + " " + At(g.transform.position) + " size " + g.transform.localScale.x.ToString("0.00") +
+                On("Antenna") + On("Companion Cape") + (g.GetComponentsInChildren<Light>().Any(l => l.enabled) ? " lamp" : "") + " paint " + string.Join(" ", paints);
+        }
         foreach (var v in Object.FindObjectsOfType(typeof(ValuableObject)).Cast<ValuableObject>())
             yield return "valuable " + v.name + " " + At(v.transform.position) + " $" + v.dollarValue;
         foreach (var e in Object.FindObjectsOfType(typeof(ExtractionPoint)).Cast<ExtractionPoint>())
