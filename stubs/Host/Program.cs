@@ -37,7 +37,10 @@ public static class Host
             case "click": GUI.Click(rest); break;
             case "set": int cut = rest.LastIndexOf(' '); GUI.Set(rest.Substring(0, cut), float.TryParse(rest.Substring(cut + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : (object)rest.Substring(cut + 1)); break;
             case "move": player.transform.position = new Vector3(F(args[0]), F(args[1]), F(args[2])); break;
-            case "turn": player.transform.eulerAngles = new Vector3(0f, F(args[0]), 0f); break;
+            case "turn":
+                player.transform.eulerAngles = new Vector3(0f, F(args[0]), 0f);
+                player.GetComponentInChildren<Camera>().transform.localRotation = Quaternion.Euler(args.Length > 1 ? F(args[1]) : 0f, 0f, 0f);
+                break;
             case "scene": Level.Unload(); SceneManager.LoadScene(rest); if (!rest.Contains("Menu")) Level.Build(); break;
             case "room":
                 if (args[0] == "leave") PhotonNetwork.Leave(); else PhotonNetwork.Join(args[1], args[0] == "host");
