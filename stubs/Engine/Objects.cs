@@ -30,11 +30,11 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        public GameObject(string name) { this.name = name; AddComponent<Transform>(); World.Objects.Add(this); }
+        public GameObject(string name) { this.name = name; AddComponent<Transform>(); World.Objects.Add(this); World.Version++; }
         public Transform transform => (Transform)components[0];
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => !destroyed && activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) { activeSelf = value; }
+        public void SetActive(bool value) { activeSelf = value; World.Version++; }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
@@ -108,7 +108,7 @@ namespace UnityEngine
         public void SetParent(Transform p, bool keepWorld)
         {
             Vector3 pos = position; Quaternion rot = rotation;
-            parentTransform?.children.Remove(this); parentTransform = p; p?.children.Add(this);
+            parentTransform?.children.Remove(this); parentTransform = p; p?.children.Add(this); World.Version++;
             if (keepWorld) { position = pos; rotation = rot; }
         }
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parent) if (t == p) return true; return false; }
@@ -143,15 +143,24 @@ namespace UnityEngine
     {
         public static readonly List<GameObject> Objects = new List<GameObject>();
         private static readonly List<MonoBehaviour> pendingAwake = new List<MonoBehaviour>();
-        internal static IEnumerable<Component> Components() =>
-            Objects.ToList().Where(g => g.activeInHierarchy).SelectMany(g => g.components).Where(c => !c.destroyed).ToList();
+        /// <summary>Bumped by every change to which components are live, so the list is rebuilt only then.</summary>
+        internal static int Version;
+        private static int listed = -1;
+        private static List<Component> live;
+        internal static IEnumerable<Component> Components()
+        {
+            if (listed != Version) { live = Objects.ToList().Where(g => g.activeInHierarchy).SelectMany(g => g.components).Where(c => !c.destroyed).ToList(); listed = Version; }
+            return live;
+        }
         internal static void Added(Component c)
         {
+            Version++;
             if (c is MonoBehaviour m) { if (Running) Call(m, "Awake"); else pendingAwake.Add(m); }
         }
         public static bool Running { get; set; } = true;
         internal static void Destroy(Object o)
         {
+            Version++;
             if (o is GameObject g)
             {
                 foreach (var child in g.transform.children.ToList()) Destroy(child.gameObject);
@@ -161,6 +170,7 @@ namespace UnityEngine
             else if (o is Transform t) Destroy(t.gameObject);
             else if (o is Component c) { c.destroyed = true; c.owner.components.Remove(c); if (c is MonoBehaviour m) Call(m, "OnDestroy"); }
             else o.destroyed = true;
+            Version++;
         }
         public static void Call(object target, string method, params object[] args)
         {

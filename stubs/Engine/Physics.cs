@@ -24,15 +24,21 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         internal virtual Bounds Local => new Bounds(Vector3.zero, Vector3.one);
-        /// <summary>World axis-aligned box around the rotated, scaled local shape.</summary>
+        private Vector3 keyPosition, keyScale;
+        private Quaternion keyRotation;
+        private Bounds box;
+        private bool boxed;
+        /// <summary>World axis-aligned box around the rotated, scaled local shape; kept until the transform moves.</summary>
         public Bounds bounds
         {
             get
             {
-                var l = Local; var b = new Bounds(transform.TransformPoint(l.center), Vector3.zero);
+                Vector3 p = transform.position, s = transform.lossyScale; Quaternion r = transform.rotation;
+                if (boxed && p == keyPosition && s == keyScale && r.x == keyRotation.x && r.y == keyRotation.y && r.z == keyRotation.z && r.w == keyRotation.w) return box;
+                var l = Local; var b = new Bounds(p + Quaternion.Rotate(r, Vector3.Scale(s, l.center)), Vector3.zero);
                 for (int i = 0; i < 8; i++)
-                    b.Encapsulate(transform.TransformPoint(l.center + Vector3.Scale(l.extents, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1))));
-                return b;
+                    b.Encapsulate(p + Quaternion.Rotate(r, Vector3.Scale(s, l.center + Vector3.Scale(l.extents, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1)))));
+                keyPosition = p; keyScale = s; keyRotation = r; boxed = true; return box = b;
             }
         }
         public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
@@ -135,8 +141,13 @@ namespace UnityEngine
     {
         public const int AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        private static IEnumerable<Collider> All(QueryTriggerInteraction q) =>
-            World.Components().OfType<Collider>().Where(c => c.enabled && (!c.isTrigger || q != QueryTriggerInteraction.Ignore));
+        private static int listed = -1;
+        private static List<Collider> colliders;
+        private static IEnumerable<Collider> All(QueryTriggerInteraction q)
+        {
+            if (listed != World.Version) { colliders = World.Components().OfType<Collider>().ToList(); listed = World.Version; }
+            return colliders.Where(c => c.enabled && (!c.isTrigger || q != QueryTriggerInteraction.Ignore));
+        }
         internal static bool BodyBounds(Rigidbody body, out Bounds b)
         {
             b = default; bool any = false;
