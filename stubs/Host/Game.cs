@@ -52,7 +52,7 @@ public class PhysGrabHinge : MonoBehaviour
     public Transform hingePoint;
     public bool closed = true;
     private Vector3 pivot;
-    private void Start() { pivot = hingePoint.position; closed = joint.angle == 0f; }
+    private void Start() { pivot = hingePoint.position; }
     private void Update()
     {
         var rb = physGrabObject.rb; float spin = rb.angularVelocity.y;

@@ -16,28 +16,26 @@ public static class Level
         return box;
     }
 
-    private static T Add<T>(GameObject g) where T : Component => g.AddComponent<T>();
-
     private static PhysGrabObject Grabbable(GameObject g, float mass)
     {
-        var rb = Add<Rigidbody>(g); rb.mass = mass;
-        var grab = Add<PhysGrabObject>(g); grab.rb = rb; return grab;
+        var rb = g.AddComponent<Rigidbody>(); rb.mass = mass;
+        var grab = g.AddComponent<PhysGrabObject>(); grab.rb = rb; return grab;
     }
 
     private static PlayerAvatar Player(string name, Vector3 at, bool mine, int health)
     {
         var root = new GameObject(name); root.transform.position = at;
         Box(name + " Body", at + Vector3.up, new Vector3(.6f, 2f, .6f), root.transform);
-        var avatar = Add<PlayerAvatar>(root);
-        avatar.photonView = Add<PhotonView>(root); avatar.photonView.IsMine = mine;
-        avatar.playerHealth = Add<PlayerHealth>(root); avatar.playerHealth.health = health;
+        var avatar = root.AddComponent<PlayerAvatar>();
+        avatar.photonView = root.AddComponent<PhotonView>(); avatar.photonView.IsMine = mine;
+        avatar.playerHealth = root.AddComponent<PlayerHealth>(); avatar.playerHealth.health = health;
         return avatar;
     }
 
     private static void Valuable(string name, Vector3 at, int value, float size)
     {
         var g = Box(name, at + Vector3.up * size / 2f, Vector3.one * size);
-        var valuable = Add<ValuableObject>(g);
+        var valuable = g.AddComponent<ValuableObject>();
         valuable.physGrabObject = Grabbable(g, 2f); valuable.rb = valuable.physGrabObject.rb; valuable.dollarValue = value;
     }
 
@@ -46,8 +44,8 @@ public static class Level
     {
         var panel = Box(name, centre, size, parent);
         var grab = Grabbable(panel, 8f); grab.rb.useGravity = false;
-        var joint = Add<HingeJoint>(panel); joint.axis = Vector3.up; joint.useLimits = true; joint.limits = new JointLimits { min = -100f, max = 100f };
-        var hinge = Add<PhysGrabHinge>(panel); hinge.physGrabObject = grab; hinge.joint = joint;
+        var joint = panel.AddComponent<HingeJoint>(); joint.axis = Vector3.up; joint.useLimits = true; joint.limits = new JointLimits { min = -100f, max = 100f };
+        var hinge = panel.AddComponent<PhysGrabHinge>(); hinge.physGrabObject = grab; hinge.joint = joint;
         hinge.hingePoint = new GameObject(name + " Hinge").transform; hinge.hingePoint.parent = panel.transform;
         hinge.hingePoint.position = centre - new Vector3(0f, 0f, size.z / 2f);
         joint.anchor = hinge.hingePoint.localPosition;
@@ -69,8 +67,8 @@ public static class Level
         Hinged("Cabinet Door", new Vector3(-4.66f, .6f, -2), new Vector3(.06f, 1f, .8f), cabinet.transform);
 
         var local = Player("Player", Vector3.zero, true, 70);
-        PlayerAvatar.instance = local; PlayerController.instance = Add<PlayerController>(local.gameObject);
-        var eye = Add<Camera>(new GameObject("Camera")).transform;
+        PlayerAvatar.instance = local; PlayerController.instance = local.gameObject.AddComponent<PlayerController>();
+        var eye = new GameObject("Camera").AddComponent<Camera>().transform;
         eye.parent = local.transform; eye.localPosition = new Vector3(0, 1.6f, 0);
         Player("Player 2", new Vector3(3, 0, 1), false, 100);
 
@@ -78,24 +76,24 @@ public static class Level
         Valuable("Valuable Clock", new Vector3(5, 0, -3), 800, .4f);
         Valuable("Valuable Orb", new Vector3(-3, 0, 4), 2500, .3f);
         Valuable("Valuable Statue", new Vector3(13, 0, 0), 3000, .5f);
-        var extraction = Add<ExtractionPoint>(new GameObject("Extraction Point"));
+        var extraction = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
         extraction.transform.position = new Vector3(-8, 0, -6);
-        RoundDirector.instance = Add<RoundDirector>(new GameObject("Round Director"));
+        RoundDirector.instance = new GameObject("Round Director").AddComponent<RoundDirector>();
         RoundDirector.instance.extractionPointCurrent = extraction;
 
         var enemy = new GameObject("Enemy"); enemy.transform.position = new Vector3(-6, 0, 7);
-        var parent = Add<EnemyParent>(enemy);
+        var parent = enemy.AddComponent<EnemyParent>();
         var body = Box("Enemy Body", new Vector3(-6, 1, 7), new Vector3(.8f, 2f, .8f), enemy.transform);
-        var health = Add<EnemyHealth>(body);
-        health.enemy = Add<Enemy>(body); health.enemy.CenterTransform = body.transform; health.enemy.EnemyParent = parent; health.enemyParent = parent;
+        var health = body.AddComponent<EnemyHealth>();
+        health.enemy = body.AddComponent<Enemy>(); health.enemy.CenterTransform = body.transform; health.enemy.EnemyParent = parent; health.enemyParent = parent;
 
         var drone = Box("Item Drone Feather", new Vector3(1.5f, .15f, -.5f), new Vector3(.3f, .3f, .3f));
         var droneGrab = Grabbable(drone, .5f);
-        Add<ItemDroneFeather>(drone); Add<ItemToggle>(drone); Add<ItemEquippable>(drone);
-        droneGrab.photonView = Add<PhotonView>(drone); droneGrab.photonView.ViewID = 1001; droneGrab.photonView.ObservedComponents.Add(droneGrab);
+        drone.AddComponent<ItemDroneFeather>(); drone.AddComponent<ItemToggle>(); drone.AddComponent<ItemEquippable>();
+        droneGrab.photonView = drone.AddComponent<PhotonView>(); droneGrab.photonView.ViewID = 1001; droneGrab.photonView.ObservedComponents.Add(droneGrab);
 
         foreach (var at in new[] { new Vector3(-8, 0, 8), new Vector3(8, 0, -8), new Vector3(13, 0, 1) })
-            Add<LevelPoint>(new GameObject("Level Point")).transform.position = at;
+            new GameObject("Level Point").AddComponent<LevelPoint>().transform.position = at;
         IsLevel = true;
     }
 
