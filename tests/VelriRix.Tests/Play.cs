@@ -1,0 +1,47 @@
+// Test helper: loads the plug-in into the host on a fresh level and runs the host's commands.
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+
+namespace VelriRix.Tests
+{
+    internal static class Play
+    {
+        private static readonly int[] Rings = { 6, 8, 9, 10, 11 };
+        private static readonly StringWriter Log = new StringWriter();
+
+        /// <summary>Offline, with an empty world, a new plug-in and config folder, on the host's level.</summary>
+        internal static void Start()
+        {
+            Host.Do("room leave");
+            foreach (var g in World.Objects.ToList()) UnityEngine.Object.Destroy(g);
+            Console.SetOut(Log);
+            Host.Load(typeof(Plugin).Assembly.Location, Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+            Host.Do("scene Level");
+        }
+
+        /// <summary>Runs the lines; answers the last run's text followed by the log they wrote.</summary>
+        internal static string Run(params string[] lines)
+        {
+            Log.GetStringBuilder().Clear();
+            string drawn = "";
+            foreach (var line in lines) { string answer = Host.Do(line); if (line.StartsWith("run")) drawn = answer; }
+            return drawn + "\n" + Log;
+        }
+
+        /// <summary>Holds the wheel key, points at the command (the centre for null) and lets go.</summary>
+        internal static string Wheel(WheelCommand? command, int frames = 1)
+        {
+            float x = 960f, y = 540f;
+            if (command != null)
+            {
+                int i = (int)command, ring = 0;
+                while (i >= Rings[ring]) i -= Rings[ring++];
+                double angle = (i + .5) * 2 * Math.PI / Rings[ring]; float radius = 83 + 46 * ring;
+                x += radius * (float)Math.Sin(angle); y += radius * (float)Math.Cos(angle);
+            }
+            return Run("press Mouse2", "run 1", FormattableString.Invariant($"mouse {x} {y}"), "run 1", "release Mouse2", "run " + frames);
+        }
+    }
+}
