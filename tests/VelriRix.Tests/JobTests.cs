@@ -1,6 +1,3 @@
-using System.Globalization;
-using System.IO;
-using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -9,46 +6,31 @@ namespace VelriRix.Tests
     /// <summary>Each job started as a player would, through the host and the plug-in it loads.</summary>
     public class JobTests
     {
-        private static int Companions(string text) => Regex.Matches(text, "^companion ", RegexOptions.Multiline).Count;
-
-        /// <summary>The position on the first report line that starts with the prefix.</summary>
-        private static Vector3 At(string text, string prefix)
-        {
-            var m = Regex.Match(text, "^" + prefix + @"[^(\n]*\(([-\d.]+), ([-\d.]+), ([-\d.]+)\)", RegexOptions.Multiline);
-            Assert.True(m.Success, text);
-            float F(int i) => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture);
-            return new Vector3(F(1), F(2), F(3));
-        }
-
-        private static float Apart(Vector3 a, Vector3 b) => TaskNavigation.Flat(a - b).magnitude;
-
-        private static string Summoned() { Play.Start(); return Play.Wheel(WheelCommand.SummonDismiss, 5); }
-
         [Fact]
         public void SummonAndDismissOneAndAllSix()
         {
-            Assert.Equal(1, Companions(Summoned()));
-            Assert.Equal(0, Companions(Play.Wheel(WheelCommand.SummonDismiss, 5)));
-            Assert.Equal(6, Companions(Play.Wheel(WheelCommand.SummonAll, 5)));
-            Assert.Equal(0, Companions(Play.Wheel(WheelCommand.DismissAll, 5)));
+            Assert.Equal(1, Play.Companions(Play.Summoned()));
+            Assert.Equal(0, Play.Companions(Play.Wheel(WheelCommand.SummonDismiss, 5)));
+            Assert.Equal(6, Play.Companions(Play.Wheel(WheelCommand.SummonAll, 5)));
+            Assert.Equal(0, Play.Companions(Play.Wheel(WheelCommand.DismissAll, 5)));
         }
 
         [Fact]
         public void FollowStayRecallAndAutoRecall()
         {
-            Summoned();
-            Assert.True(Apart(At(Play.Run("move 4 0 3", "run 150"), "companion"), new Vector3(4, 0, 3)) < 2.5f);
+            Play.Summoned();
+            Assert.True(Play.Apart(Play.At(Play.Run("move 4 0 3", "run 150"), "companion"), new Vector3(4, 0, 3)) < 2.5f);
             Play.Wheel(WheelCommand.Stay);
-            Vector3 held = At(Play.Run("move -4 0 0", "run 100"), "companion");
-            Assert.True(Apart(held, new Vector3(4, 0, 3)) < 2.5f);
-            Assert.True(Apart(At(Play.Wheel(WheelCommand.Recall), "companion"), new Vector3(-4, 0, 0)) < 2.5f);
-            Assert.True(Apart(At(Play.Run("move 18 0 -15", "run 20"), "companion"), new Vector3(18, 0, -15)) < 2.5f);
+            Vector3 held = Play.At(Play.Run("move -4 0 0", "run 100"), "companion");
+            Assert.True(Play.Apart(held, new Vector3(4, 0, 3)) < 2.5f);
+            Assert.True(Play.Apart(Play.At(Play.Wheel(WheelCommand.Recall), "companion"), new Vector3(-4, 0, 0)) < 2.5f);
+            Assert.True(Play.Apart(Play.At(Play.Run("move 18 0 -15", "run 20"), "companion"), new Vector3(18, 0, -15)) < 2.5f);
         }
 
         [Fact]
         public void ModelsChangeWithNextPreviousAndSelect()
         {
-            Summoned();
+            Play.Summoned();
             Assert.Contains("companion VelriRix_PrivelixBot", Play.Wheel(WheelCommand.NextModel, 3));
             Assert.Contains("companion VelriRix_MiniSemibot", Play.Wheel(WheelCommand.PreviousModel, 3));
             Assert.Contains("companion VelriRix_SpiderBot", Play.Wheel(WheelCommand.SelectSpider, 3));
@@ -57,7 +39,7 @@ namespace VelriRix.Tests
         [Fact]
         public void AppearanceFromTheWindowAndTheWheel()
         {
-            Summoned();
+            Play.Summoned();
             Play.Wheel(null);
             string look = Play.Run("click Neon Blue", "set Size 1.3", "click Antenna", "click Animated cape", "click Flashlight", "run 3");
             Assert.Contains("size 1.30 antenna companion cape lamp paint 0.08/0.65/1.00 0.05/0.06/0.08 0.59/0.84/1.00", look);
@@ -69,7 +51,7 @@ namespace VelriRix.Tests
         [Fact]
         public void MovementSettingsChangeSpeedAndDistance()
         {
-            Summoned();
+            Play.Summoned();
             Play.Wheel(WheelCommand.Faster); Play.Wheel(WheelCommand.Closer);
             string window = Play.Wheel(null);
             Assert.Contains("Follow speed: 5.00", window);
@@ -81,7 +63,7 @@ namespace VelriRix.Tests
         [Fact]
         public void ProfilesKeepTheirOwnNames()
         {
-            Summoned();
+            Play.Summoned();
             Play.Wheel(null);
             Play.Run("set Companion name Rex", "run 2", "click Save current profile", "click X", "run 2");
             Assert.Contains("[box] Mini Semibot", Play.Wheel(WheelCommand.PreviousProfile));
@@ -92,7 +74,7 @@ namespace VelriRix.Tests
         [Fact]
         public void ScoutWarnsOfANearbyEnemyAndHudHides()
         {
-            Summoned();
+            Play.Summoned();
             Play.Wheel(WheelCommand.Scout);
             Assert.Contains("Scout: enemy", Play.Run("move -3 0 4", "run 100"));
             Assert.DoesNotContain("Following", Play.Wheel(WheelCommand.Hud));
@@ -102,9 +84,40 @@ namespace VelriRix.Tests
         [Fact]
         public void WheelCentreOpensTheSettingsWindowAndXClosesIt()
         {
-            Summoned();
+            Play.Summoned();
             Assert.Contains("[window] VelriRix", Play.Wheel(null));
             Assert.DoesNotContain("[window]", Play.Run("click X", "run 2"));
+        }
+
+        [Fact]
+        public void AutoLootOpensTheDoorAndBringsValuablesToTheExtraction()
+        {
+            Play.Summoned();
+            string text = Play.Wheel(WheelCommand.AutoLoot, 600);
+            Assert.Equal(6, Play.Companions(text));
+            Assert.Contains("extraction (-8.00, 0.00, -6.00) haul $2500", text);
+            Assert.Matches("hinge Door angle [-0-9]+ open", text);
+        }
+
+        [Fact]
+        public void CompanionIsCarriedWhileLeftMouseIsHeld()
+        {
+            Vector3 spot = Play.At(Play.Summoned(), "companion");
+            string text = Play.Run("turn 159 34", "press Mouse0", "run 2", "turn 90 20", "run 20");
+            Assert.Contains("HOLDING Mini Semibot", text);
+            Vector3 held = Play.At(text, "companion");
+            Assert.True(Play.Apart(held, spot) > 1f && held.x > 0f);
+            Assert.True(Play.At(Play.Run("release Mouse0", "run 100"), "companion").y < .2f);
+        }
+
+        [Fact]
+        public void SceneChangeRemovesCompanionsUntilTheNextLevel()
+        {
+            Play.Summoned();
+            string menu = Play.Run("scene Main Menu", "run 5");
+            Assert.Contains("Waiting for local avatar", menu);
+            Assert.Equal(0, Play.Companions(menu));
+            Assert.Equal(1, Play.Companions(Play.Run("scene Level 2", "run 60")));
         }
     }
 }

@@ -1,8 +1,11 @@
 // Test helper: loads the plug-in into the host on a fresh level and runs the host's commands.
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
+using Xunit;
 
 namespace VelriRix.Tests
 {
@@ -43,5 +46,21 @@ namespace VelriRix.Tests
             }
             return Run("press Mouse2", "run 1", FormattableString.Invariant($"mouse {x} {y}"), "run 1", "release Mouse2", "run " + frames);
         }
+
+        internal static int Companions(string text) => Regex.Matches(text, "^companion ", RegexOptions.Multiline).Count;
+
+        /// <summary>The position on the first report line that starts with the prefix.</summary>
+        internal static Vector3 At(string text, string prefix)
+        {
+            var m = Regex.Match(text, "^" + prefix + @"[^(\n]*\(([-\d.]+), ([-\d.]+), ([-\d.]+)\)", RegexOptions.Multiline);
+            Assert.True(m.Success, text);
+            float F(int i) => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture);
+            return new Vector3(F(1), F(2), F(3));
+        }
+
+        internal static float Apart(Vector3 a, Vector3 b) => TaskNavigation.Flat(a - b).magnitude;
+
+        /// <summary>A fresh level with one companion following.</summary>
+        internal static string Summoned() { Start(); return Wheel(WheelCommand.SummonDismiss, 5); }
     }
 }
