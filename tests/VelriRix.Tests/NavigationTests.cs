@@ -52,5 +52,27 @@ namespace VelriRix.Tests
             Assert.False(TaskNavigation.Standable(new Vector3(0, 0, 3), null, null, .18f));
             Assert.True(TaskNavigation.Standable(new Vector3(0, 0, -3), null, null, .18f));
         }
+
+        [Fact]
+        public void DropExitLeavesBothFootprintsByTheNearestClearPoint()
+        {
+            Level.Clear();
+            var item = new Bounds(new Vector3(0, .2f, 0), Vector3.one * .4f);
+            Vector3 from = new Vector3(0, .08f, 0);
+            var projected = DropExit.Project(item, from, from + new Vector3(1, 0, 0));
+            Assert.True(DropExit.Find(from, item, projected, null, null, out Vector3 goal));
+            Assert.True(DropExit.ClearOf(goal, item, projected));
+            Assert.True(Vector3.Distance(from, goal) < 1.2f, goal.ToString());
+            World.Step(.02f);
+            Assert.True(DropExit.Step(from, goal, null, null, out Vector3 next));
+            Assert.Equal(.03f, TaskNavigation.Flat(next - from).magnitude, 3);
+            Assert.False(DropExit.Step(goal, goal, null, null, out _));
+            // Walled in on all sides, no point is reachable.
+            Level.Box("Pen North", new Vector3(0, 1, .5f), new Vector3(3, 2, .2f));
+            Level.Box("Pen South", new Vector3(0, 1, -.5f), new Vector3(3, 2, .2f));
+            Level.Box("Pen East", new Vector3(.5f, 1, 0), new Vector3(.2f, 2, 3));
+            Level.Box("Pen West", new Vector3(-.5f, 1, 0), new Vector3(.2f, 2, 3));
+            Assert.False(DropExit.Find(from, item, projected, null, null, out _));
+        }
     }
 }
