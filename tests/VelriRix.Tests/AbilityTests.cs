@@ -46,17 +46,43 @@ namespace VelriRix.Tests
         }
 
         [Fact]
-        public void PatrolHideRideDanceAndJumpMoveTheBody()
+        public void PatrolWalksAwayFromTheFollowSpot()
         {
             Vector3 spot = Play.At(Play.Summoned(), "companion");
             string text = Play.Wheel(WheelCommand.Patrol, 100);
             Assert.Contains("PATROLLING", text);
             Assert.True(Play.Apart(Play.At(text, "companion"), spot) > 2f);
-            text = Play.Wheel(WheelCommand.Hide, 100);
+        }
+
+        [Fact]
+        public void HideRetreatsFromTheEnemy()
+        {
+            Vector3 spot = Play.At(Play.Summoned(), "companion");
+            string text = Play.Wheel(WheelCommand.Hide, 100);
             Assert.Contains("RETREATING", text);
+            Assert.True(Play.Apart(Play.At(text, "companion"), new Vector3(-6, 0, 7)) > Play.Apart(spot, new Vector3(-6, 0, 7)));
+        }
+
+        [Fact]
+        public void RideCarriesTheOwner()
+        {
+            Play.Summoned();
             Assert.Contains("companion VelriRix_MiniSemibot (0.00, -0.42, 0.00)", Play.Wheel(WheelCommand.Ride, 50));
             Assert.Contains("companion VelriRix_MiniSemibot (2.00, -0.42, 1.00)", Play.Run("move 2 0 1", "run 5"));
-            Assert.Contains("DANCE STARTED", Play.Wheel(WheelCommand.Dance, 100));
+        }
+
+        [Fact]
+        public void DanceRunsForEightSeconds()
+        {
+            Play.Summoned();
+            Assert.Contains("DANCE STARTED", Play.Wheel(WheelCommand.Dance, 300));
+            Assert.Contains("DANCE COMPLETE", Play.Run("run 120"));
+        }
+
+        [Fact]
+        public void JumpLiftsTheBody()
+        {
+            Play.Summoned();
             Assert.True(Play.At(Play.Wheel(WheelCommand.Jump, 10), "companion").y > .5f);
         }
 

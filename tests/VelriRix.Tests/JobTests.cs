@@ -72,11 +72,17 @@ namespace VelriRix.Tests
         }
 
         [Fact]
-        public void ScoutWarnsOfANearbyEnemyAndHudHides()
+        public void ScoutWarnsOfANearbyEnemy()
         {
             Play.Summoned();
             Play.Wheel(WheelCommand.Scout);
             Assert.Contains("Scout: enemy", Play.Run("move -3 0 4", "run 100"));
+        }
+
+        [Fact]
+        public void HudHidesAndShowsTheStatus()
+        {
+            Play.Summoned();
             Assert.DoesNotContain("Following", Play.Wheel(WheelCommand.Hud));
             Assert.Contains("Following", Play.Wheel(WheelCommand.Hud));
         }
