@@ -12,8 +12,8 @@ namespace VelriRix
 {
     internal sealed class QuickWheel
     {
-        private static readonly int[] Rings = { 6, 8, 9, 10, 11 };
-        private const float Centre = 60f, RingWidth = 46f;
+        internal static readonly int[] Rings = { 6, 8, 9, 10, 11 };
+        internal const float Centre = 60f, RingWidth = 46f;
         internal bool IsOpen { get; private set; }
         private KeyCode key;
         private bool hold, oldVisible;

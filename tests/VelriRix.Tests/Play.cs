@@ -11,7 +11,6 @@ namespace VelriRix.Tests
 {
     internal static class Play
     {
-        private static readonly int[] Rings = { 6, 8, 9, 10, 11 };
         private static readonly StringWriter Log = new StringWriter();
 
         /// <summary>Offline, with an empty world, a new plug-in and config folder, on the host's level.</summary>
@@ -36,12 +35,12 @@ namespace VelriRix.Tests
         /// <summary>Holds the wheel key, points at the command (the centre for null) and lets go.</summary>
         internal static string Wheel(WheelCommand? command, int frames = 1)
         {
-            float x = 960f, y = 540f;
+            float x = Screen.width / 2f, y = Screen.height / 2f;
             if (command != null)
             {
                 int i = (int)command, ring = 0;
-                while (i >= Rings[ring]) i -= Rings[ring++];
-                double angle = (i + .5) * 2 * Math.PI / Rings[ring]; float radius = 83 + 46 * ring;
+                while (i >= QuickWheel.Rings[ring]) i -= QuickWheel.Rings[ring++];
+                double angle = (i + .5) * 2 * Math.PI / QuickWheel.Rings[ring]; float radius = QuickWheel.Centre + QuickWheel.RingWidth * (ring + .5f);
                 x += radius * (float)Math.Sin(angle); y += radius * (float)Math.Cos(angle);
             }
             return Run("press Mouse2", "run 1", FormattableString.Invariant($"mouse {x} {y}"), "run 1", "release Mouse2", "run " + frames);

@@ -13,6 +13,13 @@ namespace VelriRix.Tests
             return folder;
         }
 
+        /// <summary>Writes actor 2's properties as a modded peer would publish them and runs a little.</summary>
+        private static string Peer(string folder, string state, string cape = "off", string squad = "off")
+        {
+            File.WriteAllText(Path.Combine(folder, "2.txt"), "privelix.companions.v1\t" + state + "\nprivelix.companions.cape.v1\t" + cape + "\nprivelix.companions.squad.v1\t" + squad + "\n");
+            return Play.Run("run 30");
+        }
+
         [Fact]
         public void AttackPlayersHurtsAnotherPlayerOnlyWhenHosting()
         {
@@ -29,8 +36,7 @@ namespace VelriRix.Tests
             string folder = Hosted();
             Play.Run("run 100");
             Assert.StartsWith("privelix.companions.v1\t", File.ReadAllText(Path.Combine(folder, "1.txt")));
-            File.WriteAllText(Path.Combine(folder, "2.txt"), "privelix.companions.v1\tpeer|1|Level|3|0.08|4|0|0.1|0.9|0.2|1|0|1|0|Pal|0\n");
-            string text = Play.Run("run 30");
+            string text = Peer(folder, "peer|1|Level|3|0.08|4|0|0.1|0.9|0.2|1|0|1|0|Pal|0");
             Assert.Contains("Room sync • 1 peers", text);
             Assert.Contains("companion VelriRix_MiniSemibot (3.00, 0.08, 4.00) size 1.00 paint 0.10/0.90/0.20", text);
         }
@@ -43,13 +49,6 @@ namespace VelriRix.Tests
             Play.Run("click Enable stock drone stand-ins (host only)", "run 2");
             string text = Play.Run("click Pair nearest idle Feather Drone (2.5 m)", "run 2");
             Assert.Contains("Paired MiniSemibot to native Feather Drone", text);
-        }
-
-        /// <summary>Writes actor 2's properties as a modded peer would publish them and runs a little.</summary>
-        private static string Peer(string folder, string state, string cape = "off", string squad = "off", int frames = 30)
-        {
-            File.WriteAllText(Path.Combine(folder, "2.txt"), "privelix.companions.v1\t" + state + "\nprivelix.companions.cape.v1\t" + cape + "\nprivelix.companions.squad.v1\t" + squad + "\n");
-            return Play.Run("run " + frames);
         }
 
         [Fact]
