@@ -5,7 +5,6 @@
  * settings window and a pick outside the rings closes it with nothing. The cursor is freed while
  * the wheel is open and restored when it closes.
  */
-using System;
 using UnityEngine;
 
 namespace VelriRix
@@ -13,7 +12,7 @@ namespace VelriRix
     internal sealed class QuickWheel
     {
         internal static readonly int[] Rings = { 6, 8, 9, 10, 11 };
-        internal const float Centre = 60f, RingWidth = 46f;
+        internal const float Center = 60f, RingWidth = 46f;
         internal bool IsOpen { get; private set; }
         private KeyCode key;
         private bool hold, oldVisible;
@@ -50,13 +49,13 @@ namespace VelriRix
         private int Hovered()
         {
             float x = Input.mousePosition.x - Screen.width / 2f, y = Input.mousePosition.y - Screen.height / 2f;
-            float distance = (float)Math.Sqrt(x * x + y * y);
-            if (distance < Centre) return -2;
-            int ring = (int)((distance - Centre) / RingWidth), first = 0;
+            float distance = Mathf.Sqrt(x * x + y * y);
+            if (distance < Center) return -2;
+            int ring = (int)((distance - Center) / RingWidth), first = 0;
             if (ring >= Rings.Length) return -1;
             for (int r = 0; r < ring; r++) first += Rings[r];
-            double turn = Math.Atan2(x, y) / (2 * Math.PI); if (turn < 0) turn += 1;
-            return first + Math.Min(Rings[ring] - 1, (int)(turn * Rings[ring]));
+            float turn = Mathf.Atan2(x, y) / (2 * Mathf.PI); if (turn < 0) turn += 1;
+            return first + Mathf.Min(Rings[ring] - 1, (int)(turn * Rings[ring]));
         }
 
         /// <summary>The title and the hovered command's detail sit in the centre; each command in its ring cell.</summary>
@@ -64,14 +63,14 @@ namespace VelriRix
         {
             int hovered = Hovered(), index = 0;
             float cx = Screen.width / 2f, cy = Screen.height / 2f;
-            GUI.Box(new Rect(cx - Centre, cy - 24, Centre * 2, 48), title + "\n" +
+            GUI.Box(new Rect(cx - Center, cy - 24, Center * 2, 48), title + "\n" +
                 (hovered >= 0 && hovered < labels.Length ? labels[hovered] + ": " + details[hovered] : hovered == -2 ? "Settings" : ""));
             for (int ring = 0; ring < Rings.Length; ring++)
                 for (int slot = 0; slot < Rings[ring] && index < labels.Length; slot++, index++)
                 {
-                    double angle = (slot + .5) / Rings[ring] * 2 * Math.PI;
-                    float radius = Centre + RingWidth * (ring + .5f);
-                    float x = cx + (float)Math.Sin(angle) * radius, y = cy - (float)Math.Cos(angle) * radius;
+                    float angle = (slot + .5f) / Rings[ring] * 2 * Mathf.PI;
+                    float radius = Center + RingWidth * (ring + .5f);
+                    float x = cx + Mathf.Sin(angle) * radius, y = cy - Mathf.Cos(angle) * radius;
                     GUI.Box(new Rect(x - 42, y - 14, 84, 28), index == hovered ? "> " + labels[index] : labels[index]);
                 }
         }

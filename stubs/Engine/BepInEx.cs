@@ -40,9 +40,9 @@ namespace BepInEx.Logging
     /// <summary>Writes each line to the console, as the loader's console log does.</summary>
     public sealed class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string name) { SourceName = name; }
-        private void Log(string level, object data) { Console.WriteLine("[" + level + ": " + SourceName + "] " + data); }
+        private readonly string sourceName;
+        public ManualLogSource(string name) { sourceName = name; }
+        private void Log(string level, object data) { Console.WriteLine("[" + level + ": " + sourceName + "] " + data); }
         public void LogInfo(object data) { Log("Info   ", data); }
         public void LogWarning(object data) { Log("Warning", data); }
         public void LogError(object data) { Log("Error  ", data); }
@@ -54,13 +54,20 @@ namespace BepInEx.Configuration
     public abstract class ConfigEntryBase
     {
         internal string Section, Key, Description;
+        internal ConfigFile ConfigFile;
         internal abstract string Text { get; }
         internal abstract void Read(string text);
     }
 
+    /// <summary>A changed value saves the file it belongs to; the same value set again does not.</summary>
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        public T Value { get; set; }
+        private T value;
+        public T Value
+        {
+            get => value;
+            set { if (EqualityComparer<T>.Default.Equals(this.value, value)) return; this.value = value; ConfigFile?.Save(); }
+        }
         internal override string Text => Convert.ToString(Value, CultureInfo.InvariantCulture);
         internal override void Read(string text)
         {
@@ -69,7 +76,7 @@ namespace BepInEx.Configuration
         }
     }
 
-    /// <summary>Reads its file when made; Bind takes a stored value over the default; Save writes every entry.</summary>
+    /// <summary>Reads its file when made; Bind takes a stored value over the default and saves when it adds an entry; Save writes every entry.</summary>
     public sealed class ConfigFile
     {
         private readonly Dictionary<string, string> stored = new Dictionary<string, string>();
@@ -93,7 +100,7 @@ namespace BepInEx.Configuration
             if (found != null) return found;
             var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, Value = defaultValue };
             if (stored.TryGetValue(section + "\n" + key, out var text)) entry.Read(text);
-            entries.Add(entry); return entry;
+            entry.ConfigFile = this; entries.Add(entry); Save(); return entry;
         }
         public void Save()
         {

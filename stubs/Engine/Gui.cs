@@ -13,8 +13,8 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float deltaTime { get; private set; } = .02f;
         internal static float fixedDeltaTime { get; private set; } = .02f;
-        public static float timeScale { get; set; } = 1f;
-        internal static void Advance(float dt) { unscaledTime += dt; deltaTime = dt * timeScale; fixedDeltaTime = deltaTime; time += deltaTime; }
+        public static float timeScale => 1f;
+        internal static void Advance(float dt) { unscaledTime += dt; deltaTime = dt; fixedDeltaTime = dt; time += dt; }
     }
 
     public enum KeyCode
@@ -41,7 +41,7 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
     public static class Cursor
     {
         public static CursorLockMode lockState { get; set; } = CursorLockMode.Locked;
@@ -50,8 +50,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width => 1920;
+        public static int height => 1080;
     }
 
     public sealed class GUILayoutOption { }

@@ -142,7 +142,7 @@ namespace UnityEngine
         public bool Contains(Vector3 p) { var a = min; var b = max; return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z; }
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
         internal float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
-        public bool Intersects(Bounds o) { var a = min; var b = max; var c = o.min; var d = o.max; return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z; }
+        internal bool Intersects(Bounds o) { var a = min; var b = max; var c = o.min; var d = o.max; return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z; }
         internal void Encapsulate(Vector3 p) { var a = Vector3.Min(min, p); var b = Vector3.Max(max, p); center = (a + b) * .5f; extents = (b - a) * .5f; }
         public void Encapsulate(Bounds o) { Encapsulate(o.min); Encapsulate(o.max); }
         /// <summary>Slab test; a ray starting inside hits at distance 0.</summary>
@@ -174,7 +174,8 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = (float)Math.PI, Infinity = float.PositiveInfinity;
-        public const float Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
+        internal const float Deg2Rad = PI / 180f;
+        public const float Rad2Deg = 180f / PI;
         public static float Abs(float v) => Math.Abs(v);
         public static float Min(float a, float b) => a < b ? a : b; public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b; public static int Max(int a, int b) => a > b ? a : b;

@@ -142,7 +142,6 @@ namespace UnityEngine
     public static class World
     {
         public static readonly List<GameObject> Objects = new List<GameObject>();
-        private static readonly List<MonoBehaviour> pendingAwake = new List<MonoBehaviour>();
         /// <summary>Bumped by every change to which components are live, so the list is rebuilt only then.</summary>
         internal static int Version;
         private static int listed = -1;
@@ -155,9 +154,8 @@ namespace UnityEngine
         internal static void Added(Component c)
         {
             Version++;
-            if (c is MonoBehaviour m) { if (Running) Call(m, "Awake"); else pendingAwake.Add(m); }
+            if (c is MonoBehaviour m) Call(m, "Awake");
         }
-        public static bool Running { get; set; } = true;
         internal static void Destroy(Object o)
         {
             Version++;
@@ -172,7 +170,7 @@ namespace UnityEngine
             else o.destroyed = true;
             Version++;
         }
-        public static void Call(object target, string method, params object[] args)
+        private static void Call(object target, string method, params object[] args)
         {
             var info = target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, args.Select(a => a.GetType()).ToArray(), null);
             info?.Invoke(target, args);
@@ -180,7 +178,6 @@ namespace UnityEngine
         private static List<MonoBehaviour> Behaviours() => Components().OfType<MonoBehaviour>().Where(m => m.isActiveAndEnabled).ToList();
         public static void Step(float dt)
         {
-            foreach (var m in pendingAwake.ToList()) Call(m, "Awake"); pendingAwake.Clear();
             Time.Advance(dt);
             foreach (var m in Behaviours()) if (!m.started) { m.started = true; Call(m, "Start"); }
             foreach (var m in Behaviours()) Call(m, "FixedUpdate");

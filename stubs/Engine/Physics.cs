@@ -6,8 +6,8 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
+    public enum ForceMode { Force, Acceleration }
 
     public struct RaycastHit
     {
@@ -69,9 +69,7 @@ namespace UnityEngine
         public Vector3 worldCenterOfMass => Physics.BodyBounds(this, out var b) ? b.center : position;
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
-            if (mode == ForceMode.Force) pending += force / mass;
-            else if (mode == ForceMode.Acceleration) pending += force;
-            else velocity += mode == ForceMode.Impulse ? force / mass : force;
+            pending += mode == ForceMode.Force ? force / mass : force;
         }
         public void AddForceAtPosition(Vector3 force, Vector3 at, ForceMode mode = ForceMode.Force)
         {
@@ -140,7 +138,7 @@ namespace UnityEngine
     public static class Physics
     {
         public const int AllLayers = -1;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        public static Vector3 gravity { get; } = new Vector3(0f, -9.81f, 0f);
         private static int listed = -1;
         private static List<Collider> colliders;
         private static IEnumerable<Collider> All(QueryTriggerInteraction q)

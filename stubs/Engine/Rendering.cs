@@ -1,5 +1,5 @@
-// Stand-in for the engine's rendering types: meshes, materials and lights keep the values they
-// are given, and the camera turns viewport points into rays. Nothing is drawn.
+// Stand-in for the engine's rendering types: meshes keep their shape, materials their colours and
+// lights their settings, and the camera turns viewport points into rays. Nothing is drawn.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -15,14 +15,13 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
-        private readonly HashSet<string> keywords = new HashSet<string>();
         public Material(Shader shader) { name = shader.name; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public bool HasProperty(string property) => property == "_Color" || property == "_EmissionColor" || property == "_BaseColor";
         public void SetColor(string property, Color value) { colors[property] = value; }
         internal Color GetColor(string property) => colors.TryGetValue(property, out var c) ? c : Color.white;
-        public void EnableKeyword(string k) { keywords.Add(k); }
-        public void DisableKeyword(string k) { keywords.Remove(k); }
+        public void EnableKeyword(string k) { }
+        public void DisableKeyword(string k) { }
     }
 
     public sealed class Mesh : Object
@@ -30,30 +29,19 @@ namespace UnityEngine
         private List<Vector3> points = new List<Vector3>();
         private readonly List<int[]> parts = new List<int[]>();
         public Vector3[] vertices { get => points.ToArray(); set { points = value.ToList(); RecalculateBounds(); } }
-        internal Vector3[] normals { get; private set; } = new Vector3[0];
         public int[] triangles { get => parts.SelectMany(p => p).ToArray(); set { parts.Clear(); parts.Add(value); } }
         public int subMeshCount { get => parts.Count; set { while (parts.Count < value) parts.Add(new int[0]); while (parts.Count > value) parts.RemoveAt(parts.Count - 1); } }
         internal Bounds bounds { get; private set; }
         public void MarkDynamic() { }
         public void SetVertices(List<Vector3> v) { points = v.ToList(); }
-        public void SetNormals(List<Vector3> n) { normals = n.ToArray(); }
+        public void SetNormals(List<Vector3> n) { }
         public void SetTriangles(List<int> t, int sub) { subMeshCount = System.Math.Max(subMeshCount, sub + 1); parts[sub] = t.ToArray(); }
         public void RecalculateBounds()
         {
             if (points.Count == 0) { bounds = default; return; }
             var b = new Bounds(points[0], Vector3.zero); foreach (var p in points) b.Encapsulate(p); bounds = b;
         }
-        /// <summary>Area-weighted vertex normals from the triangles.</summary>
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[points.Count]; var t = triangles;
-            for (int i = 0; i + 2 < t.Length; i += 3)
-            {
-                var f = Vector3.Cross(points[t[i + 1]] - points[t[i]], points[t[i + 2]] - points[t[i]]);
-                n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f;
-            }
-            normals = n.Select(v => v.normalized).ToArray();
-        }
+        public void RecalculateNormals() { }
     }
 
     public sealed class MeshFilter : Component { public Mesh sharedMesh { get; set; } }
@@ -69,8 +57,8 @@ namespace UnityEngine
     }
     public sealed class MeshRenderer : Renderer { }
 
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Spot, Point }
+    public enum LightShadows { None }
     public sealed class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
@@ -96,9 +84,8 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        private readonly Color[] pixels; private readonly int width;
-        public Texture2D(int width, int height) { this.width = width; pixels = new Color[width * height]; }
-        public void SetPixel(int x, int y, Color c) { pixels[y * width + x] = c; }
+        public Texture2D(int width, int height) { }
+        public void SetPixel(int x, int y, Color c) { }
         public void Apply() { }
     }
 }

@@ -74,7 +74,7 @@ public class ValuableObject : MonoBehaviour
 public class ExtractionPoint : MonoBehaviour
 {
     public bool isShop;
-    /// <summary>Valuables within the zone: 1.8 m across and 2 m up from its centre.</summary>
+    /// <summary>Valuables within the zone: 1.8 m from its centre across the floor and 2 m above or below it.</summary>
     public int Haul => FindObjectsOfType(typeof(ValuableObject)).Cast<ValuableObject>().Where(v =>
     {
         var d = v.transform.position - transform.position; d.y = 0f;

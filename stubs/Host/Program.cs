@@ -42,6 +42,7 @@ public static class Host
                 player.GetComponentInChildren<Camera>().transform.localRotation = Quaternion.Euler(args.Length > 1 ? F(args[1]) : 0f, 0f, 0f);
                 break;
             case "scene": Level.Unload(); SceneManager.LoadScene(rest); if (!rest.Contains("Menu")) Level.Build(); break;
+            case "extraction": RoundDirector.instance.extractionPointActive = rest == "on"; break;
             case "room":
                 if (args[0] == "leave") PhotonNetwork.Leave(); else PhotonNetwork.Join(args[1], args[0] == "host");
                 break;
@@ -58,7 +59,7 @@ public static class Host
     {
         string folder = Path.GetDirectoryName(typeof(Host).Assembly.Location);
         Load(args.Length > 0 ? args[0] : Path.Combine(folder, "VelriRix.dll"), args.Length > 1 ? args[1] : "config");
-        Level.Build();
+        Do("scene Level");
         for (string line; (line = Console.ReadLine()) != null;)
         {
             if (line.Trim().Length == 0 || line.StartsWith("#")) continue;
@@ -66,6 +67,8 @@ public static class Host
             string answer = Do(line);
             if (answer.Length > 0) Console.WriteLine(answer);
         }
+        // At quit the engine destroys every object, kept ones too, so each behaviour's OnDestroy runs.
+        foreach (var g in World.Objects.ToList()) UnityEngine.Object.Destroy(g);
         PhotonNetwork.Leave();
     }
 }

@@ -40,7 +40,7 @@ namespace VelriRix.Tests
             {
                 int i = (int)command, ring = 0;
                 while (i >= QuickWheel.Rings[ring]) i -= QuickWheel.Rings[ring++];
-                double angle = (i + .5) * 2 * Math.PI / QuickWheel.Rings[ring]; float radius = QuickWheel.Centre + QuickWheel.RingWidth * (ring + .5f);
+                double angle = (i + .5) * 2 * Math.PI / QuickWheel.Rings[ring]; float radius = QuickWheel.Center + QuickWheel.RingWidth * (ring + .5f);
                 x += radius * (float)Math.Sin(angle); y += radius * (float)Math.Cos(angle);
             }
             return Run("press Mouse2", "run 1", FormattableString.Invariant($"mouse {x} {y}"), "run 1", "release Mouse2", "run " + frames);
