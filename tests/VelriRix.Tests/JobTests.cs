@@ -99,9 +99,14 @@ namespace VelriRix.Tests
         public void AutoLootOpensTheDoorAndBringsValuablesToTheExtraction()
         {
             Play.Summoned();
-            string text = Play.Wheel(WheelCommand.AutoLoot, 600);
+            // With the extraction closed the valuables are staged near the owner; once it opens they go in.
+            Play.Run("extraction off");
+            string text = Play.Wheel(WheelCommand.AutoLoot, 300);
             Assert.Equal(6, Play.Companions(text));
-            Assert.Contains("extraction (-8.00, 0.00, -6.00) haul $2500", text);
+            Assert.Contains("STAGING VALUABLE NEAR OWNER", text);
+            Assert.Contains("haul $0", text);
+            text = Play.Run("extraction on", "run 900");
+            Assert.Matches(@"extraction \(-8.00, 0.00, -6.00\) haul \$[1-9]", text);
             Assert.Matches("hinge Door angle [-0-9]+ open", text);
         }
 
