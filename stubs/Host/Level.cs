@@ -102,7 +102,7 @@ public static class Level
 
     private static string At(Vector3 p) => "(" + p.x.ToString("0.00") + ", " + p.y.ToString("0.00") + ", " + p.z.ToString("0.00") + ")";
 
-    /// <summary>One line per player, companion, valuable, door, enemy, drone and the room.</summary>
+    /// <summary>One line per player, companion (ending with how high its chassis bobs or dances on it), valuable, door, enemy, drone and the room.</summary>
     public static IEnumerable<string> Report()
     {
         var objects = World.Objects.Where(g => g.activeInHierarchy).ToList();
@@ -112,10 +112,12 @@ public static class Level
         {
             var parts = g.GetComponentsInChildren<Transform>(true);
             string On(string part) => parts.Any(t => t.name == part && t.gameObject.activeInHierarchy) ? " " + part.ToLower() : "";
+            var chassis = parts.FirstOrDefault(t => t.name == "Chassis");
             var paints = g.GetComponentsInChildren<Renderer>().SelectMany(r => r.sharedMaterials).Select(m => m.color).Distinct()
                 .Select(c => c.r.ToString("0.00") + "/" + c.g.ToString("0.00") + "/" + c.b.ToString("0.00"));
             yield return "companion " + g.name + " " + At(g.transform.position) + " size " + g.transform.localScale.x.ToString("0.00") +
-                On("Antenna") + On("Companion Cape") + (g.GetComponentsInChildren<Light>().Any(l => l.enabled) ? " lamp" : "") + " paint " + string.Join(" ", paints);
+                On("Antenna") + On("Companion Cape") + (g.GetComponentsInChildren<Light>().Any(l => l.enabled) ? " lamp" : "") + " paint " + string.Join(" ", paints) +
+                (chassis != null ? " chassis height " + chassis.localPosition.y.ToString("0.00") : "");
         }
         foreach (var v in Object.FindObjectsOfType(typeof(ValuableObject)).Cast<ValuableObject>())
             yield return "valuable " + v.name + " " + At(v.transform.position) + " $" + v.dollarValue;

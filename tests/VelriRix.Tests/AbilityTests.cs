@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -7,6 +8,8 @@ namespace VelriRix.Tests
     /// <summary>Each ability picked on the wheel, run on the host's level to its result.</summary>
     public class AbilityTests
     {
+        private static float Chassis(string text) => float.Parse(Regex.Match(text, @"^companion .* chassis height ([-\d.]+)", RegexOptions.Multiline).Groups[1].Value, CultureInfo.InvariantCulture);
+
         private static int EnemyHealth(string text) => int.Parse(Regex.Match(text, @"^enemy Enemy Body .* health (\d+)", RegexOptions.Multiline).Groups[1].Value);
 
         [Fact]
@@ -75,8 +78,13 @@ namespace VelriRix.Tests
         public void DanceRunsForEightSeconds()
         {
             Play.Summoned();
-            Assert.Contains("DANCE STARTED", Play.Wheel(WheelCommand.Dance, 300));
-            Assert.Contains("DANCE COMPLETE", Play.Run("run 120"));
+            string text = Play.Wheel(WheelCommand.Dance, 300);
+            Assert.Contains("DANCE STARTED", text);
+            // The dance bounces the chassis well above the idle bob, which comes back when it ends.
+            Assert.True(Chassis(text) > .1f, text);
+            text = Play.Run("run 120");
+            Assert.Contains("DANCE COMPLETE", text);
+            Assert.True(Chassis(text) < .05f, text);
         }
 
         [Fact]
