@@ -19,11 +19,12 @@ namespace VelriRix.Tests
         public void FollowStayRecallAndAutoRecall()
         {
             Play.Summoned();
-            Assert.True(Play.Apart(Play.At(Play.Run("move 4 0 3", "run 150"), "companion"), new Vector3(4, 0, 3)) < 2.5f);
-            Play.Wheel(WheelCommand.Stay);
-            Vector3 held = Play.At(Play.Run("move -4 0 0", "run 100"), "companion");
-            Assert.True(Play.Apart(held, new Vector3(4, 0, 3)) < 2.5f);
-            Assert.True(Play.Apart(Play.At(Play.Wheel(WheelCommand.Recall), "companion"), new Vector3(-4, 0, 0)) < 2.5f);
+            Vector3 spot = Play.At(Play.Run("move 4 0 3", "run 150"), "companion");
+            Assert.True(Play.Apart(spot, new Vector3(4, 0, 3)) < 2.5f);
+            Assert.Contains("Staying", Play.Wheel(WheelCommand.Stay));
+            // The owner walks off to the north, where nothing stands in a follower's way.
+            Assert.True(Play.Apart(Play.At(Play.Run("move 4 0 12", "run 100"), "companion"), spot) < .05f);
+            Assert.True(Play.Apart(Play.At(Play.Wheel(WheelCommand.Recall), "companion"), new Vector3(4, 0, 12)) < 2.5f);
             Assert.True(Play.Apart(Play.At(Play.Run("move 18 0 -15", "run 20"), "companion"), new Vector3(18, 0, -15)) < 2.5f);
         }
 
