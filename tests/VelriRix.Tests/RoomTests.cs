@@ -42,13 +42,16 @@ namespace VelriRix.Tests
         }
 
         [Fact]
-        public void FeatherDronePairsWithTheCompanionWhenHosting()
+        public void FeatherDronePairsWithTheCompanionAndFollowsItWhenHosting()
         {
             Hosted();
             Play.Wheel(null);
             Play.Run("click Enable stock drone stand-ins (host only)", "run 2");
             string text = Play.Run("click Pair nearest idle Feather Drone (2.5 m)", "run 2");
             Assert.Contains("Paired MiniSemibot to native Feather Drone", text);
+            // The owner walks off; the companion follows and tows the drone along beside it.
+            text = Play.Run("click X", "run 2", "move -4 0 0", "run 200");
+            Assert.True(Play.Apart(Play.At(text, "drone"), Play.At(text, "companion")) < 2f, text);
         }
 
         [Fact]
