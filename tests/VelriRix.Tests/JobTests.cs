@@ -123,13 +123,17 @@ namespace VelriRix.Tests
         }
 
         [Fact]
-        public void SceneChangeRemovesCompanionsUntilTheNextLevel()
+        public void SceneChangeRemovesCompanionsUntilTheNextLevelWhereTheyFollowAgain()
         {
             Play.Summoned();
+            Play.Wheel(WheelCommand.Stay);
             string menu = Play.Run("scene Main Menu", "run 5");
             Assert.Contains("Waiting for local avatar", menu);
             Assert.Equal(0, Play.Companions(menu));
-            Assert.Equal(1, Play.Companions(Play.Run("scene Level 2", "run 60")));
+            // The change also ends the Stay order, so the companion comes back following.
+            string level = Play.Run("scene Level 2", "run 60");
+            Assert.Equal(1, Play.Companions(level));
+            Assert.Contains("Following", level);
         }
     }
 }
