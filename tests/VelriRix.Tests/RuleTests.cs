@@ -16,7 +16,9 @@ namespace VelriRix.Tests
             Assert.Equal(-28f, CarryRules.Acceleration(-5f, 0f, 0f));
             Assert.True(CarryRules.Lifted(1.87f, 2f));
             Assert.False(CarryRules.Lifted(1.86f, 2f));
+            Assert.True(CarryRules.CanAct(true, true, true, true));
             Assert.False(CarryRules.CanAct(true, true, false, true));
+            Assert.False(CarryRules.CanAct(true, true, true, false));
         }
 
         [Fact]
