@@ -36,15 +36,5 @@ namespace VelriRix.Tests
             slot.ChangeModel(9); slot.Name.Value = " | ";
             Assert.Equal("Mini Semibot", slot.Label);
         }
-
-        [Fact]
-        public void CargoRefusesCommandsThatChangeBodiesOrOrders()
-        {
-            Assert.True(CargoCommandRules.MayRun(WheelCommand.NextModel, false, false));
-            Assert.False(CargoCommandRules.MayRun(WheelCommand.NextModel, true, false));
-            Assert.True(CargoCommandRules.MayRun(WheelCommand.Glow, true, false));
-            Assert.False(CargoCommandRules.MayRun(WheelCommand.AutoLoot, true, false));
-            Assert.True(CargoCommandRules.MayRun(WheelCommand.AutoLoot, true, true));
-        }
     }
 }

@@ -89,5 +89,15 @@ namespace VelriRix.Tests
             Assert.False(TaskRules.HoldForTask(true, false, true, false));
             Assert.False(TaskRules.HoldForTask(true, false, false, true));
         }
+
+        [Fact]
+        public void CargoRefusesCommandsThatChangeBodiesOrOrders()
+        {
+            Assert.True(CargoCommandRules.MayRun(WheelCommand.NextModel, false, false));
+            Assert.False(CargoCommandRules.MayRun(WheelCommand.NextModel, true, false));
+            Assert.True(CargoCommandRules.MayRun(WheelCommand.Glow, true, false));
+            Assert.False(CargoCommandRules.MayRun(WheelCommand.AutoLoot, true, false));
+            Assert.True(CargoCommandRules.MayRun(WheelCommand.AutoLoot, true, true));
+        }
     }
 }
