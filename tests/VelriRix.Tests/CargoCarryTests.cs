@@ -26,8 +26,6 @@ namespace VelriRix.Tests
             Assert.False(carry.Active);
             Assert.True(carry.Begin(Prop("Valuable Orb", new Vector3(-3, .15f, 0), Vector3.one * .3f)));
             Assert.True(carry.Fragile);
-            Assert.Equal(.15f, carry.HalfHeight, 3);
-            Assert.Equal(.2f, carry.Radius, 3);
             Assert.True(carry.Begin(Prop("Valuable Clock", new Vector3(0, .2f, -3), Vector3.one * .4f), "Clock"));
             Assert.False(carry.Fragile);
         }

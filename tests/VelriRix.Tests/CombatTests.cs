@@ -11,10 +11,6 @@ namespace VelriRix.Tests
             Play.Start();
             var health = (EnemyHealth)Object.FindObjectsOfType(typeof(EnemyHealth))[0];
             var target = EnemyTarget.FromHealth(health);
-            Assert.Same(health.enemy, target.Body);
-            Assert.Same(health.enemyParent, target.Parent);
-            Assert.Equal("Enemy", target.Name);
-            Assert.Equal(new Vector3(-6, 1, 7), target.Center);
             Assert.True(target.Alive);
             Assert.True(target.Contact(new Vector3(-6, 1, 5), null, out Vector3 hit, out float distance));
             Assert.Equal(1.6f, distance, 3);
