@@ -31,17 +31,6 @@ namespace VelriRix.Tests
         }
 
         [Fact]
-        public void PeersSeeEachOthersCompanion()
-        {
-            string folder = Hosted();
-            Play.Run("run 100");
-            Assert.StartsWith("privelix.companions.v1\t", File.ReadAllText(Path.Combine(folder, "1.txt")));
-            string text = Peer(folder, "peer|1|Level|3|0.08|4|0|0.1|0.9|0.2|1|0|1|0|Pal|0");
-            Assert.Contains("Room sync • 1 peers", text);
-            Assert.Contains("companion VelriRix_MiniSemibot (3.00, 0.08, 4.00) size 1.00 paint 0.10/0.90/0.20", text);
-        }
-
-        [Fact]
         public void FeatherDronePairsWithTheCompanionAndFollowsItWhenHosting()
         {
             Hosted();
@@ -55,15 +44,18 @@ namespace VelriRix.Tests
         }
 
         [Fact]
-        public void PeerStateIsShownOnlyWhenWholeCurrentAndInTheSameScene()
+        public void PeersSeeEachOthersCompanionOnlyWhenItsStateIsWholeCurrentAndInTheSameScene()
         {
             string folder = Hosted();
             Assert.Equal(1, Play.Companions(Peer(folder, "peer|1|Menu|3|0.08|4|0|0.1|0.9|0.2|1|0|1|0|Pal|0")));
             Assert.Equal(1, Play.Companions(Peer(folder, "peer|1|Level|3|0.08|4|0|0.1|0.9|0.2|1|0|1|0|Pal")));
             Assert.Equal(1, Play.Companions(Peer(folder, "peer|1|Level|3|0.08|4|0|0.1|0.9|0.2|1|0|1|0|Pal|0|6")));
+            // Meanwhile the plug-in has published its own state for the peer to read.
+            Assert.StartsWith("privelix.companions.v1\t", File.ReadAllText(Path.Combine(folder, "1.txt")));
             // Colour and size are clamped; a matching cape shows and a squad adds five bodies.
             string squad = "peer|2|1,3,0,5,0,1,0,0|2,4,0,5,0,1,0,0|3,5,0,5,0,1,0,0|4,6,0,5,0,1,0,0|5,7,0,5,0,1,0,0";
             string text = Peer(folder, "peer|2|Level|3|0.08|4|0|1.5|0.9|0.2|2|0|1|0|Pal|0", "peer|2|0|0|1", squad);
+            Assert.Contains("Room sync • 1 peers", text);
             Assert.Contains("companion VelriRix_MiniSemibot (3.00, 0.08, 4.00) size 1.40 companion cape paint 1.00/0.90/0.20", text);
             Assert.Equal(7, Play.Companions(text));
             // A cape or squad from another publish, or a squad naming one kind twice, shows nothing extra.
