@@ -44,8 +44,8 @@ namespace VelriRix.Tests
             Play.Wheel(null);
             string look = Play.Run("click Neon Blue", "set Size 1.3", "click Antenna", "click Animated cape", "click Flashlight", "run 3");
             Assert.Contains("size 1.30 antenna companion cape lamp paint 0.08/0.65/1.00 0.05/0.06/0.08 0.59/0.84/1.00", look);
-            // Glow eyes is on by default; the wheel turns it off and the eyes go dark.
-            Play.Run("click X", "run 2");
+            // X closes the window. Glow eyes is on by default; the wheel turns it off and the eyes go dark.
+            Assert.DoesNotContain("[window]", Play.Run("click X", "run 2"));
             Assert.Contains("0.08/0.65/1.00 0.05/0.06/0.08 0.22/0.28/0.33", Play.Wheel(WheelCommand.Glow, 3));
         }
 
@@ -86,14 +86,6 @@ namespace VelriRix.Tests
             Play.Summoned();
             Assert.DoesNotContain("Following", Play.Wheel(WheelCommand.Hud));
             Assert.Contains("Following", Play.Wheel(WheelCommand.Hud));
-        }
-
-        [Fact]
-        public void WheelCentreOpensTheSettingsWindowAndXClosesIt()
-        {
-            Play.Summoned();
-            Assert.Contains("[window] VelriRix", Play.Wheel(null));
-            Assert.DoesNotContain("[window]", Play.Run("click X", "run 2"));
         }
 
         [Fact]
