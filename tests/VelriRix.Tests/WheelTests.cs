@@ -14,7 +14,7 @@ namespace VelriRix.Tests
         }
 
         [Fact]
-        public void HoldPicksTheHoveredCommandOnReleaseAndFreesTheCursorMeanwhile()
+        public void PicksTheHoveredCommandOnReleaseOrClickAndFreesTheCursorMeanwhile()
         {
             var wheel = new QuickWheel();
             Input.Press(KeyCode.Mouse2); Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false;
@@ -33,6 +33,15 @@ namespace VelriRix.Tests
             Assert.Equal(43, Release(wheel, Centre + new Vector3(-5, 60 + 46 * 4.5f, 0)));
             Input.Press(KeyCode.Mouse2); wheel.Open(KeyCode.Mouse2, true);
             Assert.Equal(-1, Release(wheel, Centre + new Vector3(0, 400, 0)));
+            // Click mode: letting go of the key picks nothing; a left click picks the hovered command, or nothing outside the rings.
+            wheel.Open(KeyCode.Mouse2, false); Input.mousePosition = Centre + new Vector3(5, 80, 0);
+            Assert.Equal(-1, wheel.Poll());
+            Assert.True(wheel.IsOpen);
+            Input.Press(KeyCode.Mouse0); Input.Release(KeyCode.Mouse0);
+            Assert.Equal(0, wheel.Poll());
+            wheel.Open(KeyCode.Mouse2, false); Input.mousePosition = Centre + new Vector3(0, 400, 0);
+            Assert.Equal(-1, wheel.Poll());
+            Assert.False(wheel.IsOpen);
         }
     }
 }
