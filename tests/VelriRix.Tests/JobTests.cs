@@ -50,10 +50,12 @@ namespace VelriRix.Tests
         }
 
         [Fact]
-        public void MovementSettingsChangeSpeedAndDistance()
+        public void MovementSettingsChangeSpeedDistanceAndFormation()
         {
             Play.Summoned();
             Play.Wheel(WheelCommand.Faster); Play.Wheel(WheelCommand.Closer);
+            // Formation puts the companion in front of the owner, who faces +z.
+            Assert.True(Play.At(Play.Wheel(WheelCommand.Formation, 100), "companion").z > 1f);
             string window = Play.Wheel(null);
             Assert.Contains("Follow speed: 5.00", window);
             Assert.Contains("Follow distance: 1.45", window);
