@@ -12,9 +12,9 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float deltaTime { get; private set; } = .02f;
-        internal static float fixedDeltaTime { get; private set; } = .02f;
+        internal static float fixedDeltaTime => deltaTime;
         public static float timeScale => 1f;
-        internal static void Advance(float dt) { unscaledTime += dt; deltaTime = dt; fixedDeltaTime = dt; time += dt; }
+        internal static void Advance(float dt) { unscaledTime += dt; deltaTime = dt; time += dt; }
     }
 
     public enum KeyCode

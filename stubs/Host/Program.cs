@@ -67,7 +67,12 @@ public static class Host
             string answer = Do(line);
             if (answer.Length > 0) Console.WriteLine(answer);
         }
-        // At quit the engine destroys every object, kept ones too, so each behaviour's OnDestroy runs.
+        Quit();
+    }
+
+    /// <summary>Ends the game as the engine does at quit: every object goes, kept ones too, so each behaviour's OnDestroy runs; then the room is left.</summary>
+    public static void Quit()
+    {
         foreach (var g in World.Objects.ToList()) UnityEngine.Object.Destroy(g);
         PhotonNetwork.Leave();
     }

@@ -2,7 +2,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -16,8 +15,7 @@ namespace VelriRix.Tests
         /// <summary>Offline, with an empty world, a new plug-in and config folder, on the host's level.</summary>
         internal static void Start()
         {
-            Host.Do("room leave");
-            foreach (var g in World.Objects.ToList()) UnityEngine.Object.Destroy(g);
+            Host.Quit();
             Console.SetOut(Log);
             Host.Load(typeof(Plugin).Assembly.Location, Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
             Host.Do("scene Level");
