@@ -325,6 +325,8 @@ namespace VelriRix
                 }
                 states.Add(new ExtraState { Id = (int)kind, Position = new Vector3(x, y, z), Yaw = yaw, Tint = new Color(Mathf.Clamp01(r), Mathf.Clamp01(g), Mathf.Clamp01(b)) });
             }
+            // Every squad that gets here names kinds 1 to 5 once each, so each extra is reused
+            // and none is left over from an earlier squad.
             foreach (ExtraState entry in states)
             {
                 Remote extra;
