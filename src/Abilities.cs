@@ -561,7 +561,7 @@ namespace VelriRix
         internal float CarrySpeed(float remaining)
         {
             if (cargoPhase != CargoPhase.Carry || deliveryWaiting || recovering) return 1f;
-            float cargoGap = Vector3.Distance(suspension.Center, workerPosition + Vector3.up * (0.85f + suspension.HalfHeight));
+            float cargoGap = Vector3.Distance(suspension.Center, workerPosition + Vector3.up * (CarryRules.LiftClearance + suspension.HalfHeight));
             float trafficSpeed = Autonomous
                 ? AutoLootPace.CarrySpeed(Pace, remaining, cargoGap, suspension.HorizontalBlocked)
                 : 1f;
@@ -667,7 +667,7 @@ namespace VelriRix
                 return !Autonomous || party.ReserveDrop(
                     worker,
                     point,
-                    suspension.Radius + (suspension.Fragile ? 0.12f : 0f));
+                    suspension.Radius + (suspension.Fragile ? FragileDropRules.Clearance : 0f));
             }
             return false;
         }
@@ -1022,7 +1022,7 @@ namespace VelriRix
         {
             if (!Autonomous || !HoldingCargo) return false;
             if (suspension.Fragile && cargoPhase == CargoPhase.Lower &&
-                Time.unscaledTime - phaseTime < 28f) return false;
+                Time.unscaledTime - phaseTime < FragileDropRules.Timeout) return false;
             if (!party.DeliveryStalled(worker, Time.unscaledTime)) return false;
             party.ReleaseDelivery(worker);
             party.ReleaseScout(worker);
@@ -1192,7 +1192,7 @@ namespace VelriRix
                 scan = Time.unscaledTime + rescanDelay;
                 authority = Authority();
                 if (Fighting) ScanCombat(owner, bots);
-                if (Mode == Ability.Hide) ScanEnemy(owner.position, 18f);
+                if (Mode == Ability.Hide) ScanEnemy(owner.position, EnemyCombatRules.SearchRange);
                 if (Carrying)
                 {
                     if (ToExtraction) extraction = FindExtraction();
@@ -1228,7 +1228,7 @@ namespace VelriRix
             {
                 // Manual carries time out after 120 s of scaled time; a held load is set down
                 // instead of dropped.
-                if (!Autonomous && Time.time - start > 120f && !stopRequested) { if (HoldingCargo) RequestSetDown(); else { Stop("TASK TIMED OUT"); return; } }
+                if (!Autonomous && Time.time - start > CarryRules.MaxTime && !stopRequested) { if (HoldingCargo) RequestSetDown(); else { Stop("TASK TIMED OUT"); return; } }
                 if (Autonomous && !Authority()) { Stop("AUTO LOOT: HOST AUTHORITY LOST"); return; }
                 if (stopRequested && !HoldingCargo) { Stop(Autonomous ? "AUTO LOOT STOPPED" : "TASK STOPPED"); return; }
                 // With no loot level, or all extractions done, an autonomous worker without cargo
@@ -1426,7 +1426,7 @@ namespace VelriRix
                         liftTarget = cargo.worldCenterOfMass;
                         liftTarget.y = Mathf.Max(
                             liftTarget.y + 0.25f,
-                            supportFloor.y + 0.85f + suspension.HalfHeight);
+                            supportFloor.y + CarryRules.LiftClearance + suspension.HalfHeight);
                     }
                     // A fresh carry clears all delivery-traffic state left from the previous item.
                     destinationExtraction = extraction;
@@ -1531,7 +1531,7 @@ namespace VelriRix
                 {
                     // The cargo rides 0.85 m plus its half height above the lead bot; the lag from
                     // that point decides stalls and whether arrival counts.
-                    Vector3 target = focus + Vector3.up * (0.85f + suspension.HalfHeight);
+                    Vector3 target = focus + Vector3.up * (CarryRules.LiftClearance + suspension.HalfHeight);
                     suspension.Target(target, false);
                     float cargoAssignmentError = Vector3.Distance(suspension.Center, target);
                     if (Autonomous)
@@ -1687,7 +1687,7 @@ namespace VelriRix
                     if (!fragileDropBlocked && suspension.OnSupport(dropTarget))
                     {
                         if (settledSince < 0f) settledSince = Time.unscaledTime;
-                        if (Time.unscaledTime - settledSince >= (suspension.Fragile ? 0.65f : 0.3f))
+                        if (Time.unscaledTime - settledSince >= (suspension.Fragile ? FragileDropRules.Dwell : 0.3f))
                         {
                             CompletePlacement();
                             return;
@@ -1698,7 +1698,7 @@ namespace VelriRix
                     // non-fragile load already resting on something is accepted as a recovery
                     // set-down. Otherwise recovering is cleared so that Recover, which skips a
                     // recovery Lower, plans a new set-down.
-                    if (Time.unscaledTime - phaseTime > (suspension.Fragile ? 28f : 12f))
+                    if (Time.unscaledTime - phaseTime > (suspension.Fragile ? FragileDropRules.Timeout : 12f))
                     {
                         if (!recovering && Autonomous && lowerRetries < 2 && ExtractionDrop(owner, CargoDestination(owner), out Vector3 alternate))
                         { lowerRetries++; StartLower(alternate); }
@@ -1961,7 +1961,7 @@ namespace VelriRix
                     distance, isJumping != null && isJumping.Invoke(i))) continue;
                 MethodInfo hurt = target.HurtMethod();
                 if (hurt == null) { Stop("ENEMY HURT API UNAVAILABLE"); return; }
-                hit = Time.unscaledTime + 1.5f;
+                hit = Time.unscaledTime + EnemyCombatRules.Cooldown;
                 try
                 {
                     int damage = target.Hit(hurt, Mode == Ability.Chomp ? 20 : 10, point, contact);
@@ -2139,7 +2139,7 @@ namespace VelriRix
                 for (int i = 0; i < 12; i++)
                 {
                     float angle = i * Mathf.PI / 6f;
-                    float radius = Mathf.Min(2.2f, clearance + wave * 0.42f);
+                    float radius = Mathf.Min(CarryRules.ApproachDistance, clearance + wave * 0.42f);
                     Vector3 sideOffset = new Vector3(
                         Mathf.Sin(angle), 0f, Mathf.Cos(angle)) * radius;
                     for (int h = 0; h < heights.Length; h++)
@@ -2324,10 +2324,10 @@ namespace VelriRix
                     // horizontally blocked and more than 0.35 m off its carry point, so the load
                     // can catch up.
                     if (slot == 0 && (Vector3.Distance(suspension.Center,
-                        bot + Vector3.up * (0.85f + suspension.HalfHeight)) > 1.15f ||
+                        bot + Vector3.up * (CarryRules.LiftClearance + suspension.HalfHeight)) > 1.15f ||
                         (suspension.HorizontalBlocked &&
                          TaskNavigation.Flat(suspension.Center -
-                             (bot + Vector3.up * (0.85f + suspension.HalfHeight))).magnitude > 0.35f))) return false;
+                             (bot + Vector3.up * (CarryRules.LiftClearance + suspension.HalfHeight))).magnitude > 0.35f))) return false;
                     Vector3 destination = deliveryWaiting ? bayGoal : CargoDestination(owner);
                     // Helpers follow 1.5 m around the lead bot, and only the lead goes to the
                     // destination or bay.

@@ -81,7 +81,7 @@ sealed class AutoOpen {
   // the bot not carrying.
   foreach(Job j in jobs.Values)if(j.Body==rb)return null; int category=OpenRules.Category(Name(rb.transform),hinge!=null); if(category==0||(category==2&&(!containers||carrying)))return null;
   // The 1.85 reach matches the scan radius in Near.
-  Vector3 point=c.ClosestPoint(eye); if(Vector3.Distance(point,eye)>1.85f||!TaskNavigation.Clear(eye,point,owner,rb.transform,.05f)){Reject(rb,"out of reach / blocked");return null;}
+  Vector3 point=c.ClosestPoint(eye); if(Vector3.Distance(point,eye)>OpenRules.Reach||!TaskNavigation.Clear(eye,point,owner,rb.transform,.05f)){Reject(rb,"out of reach / blocked");return null;}
   Joint joint=(GameBridge.Read(hinge,"joint") as Joint)??rb.GetComponent<HingeJoint>()??(Joint)rb.GetComponent<ConfigurableJoint>(); if(joint==null||joint.GetComponent<Rigidbody>()!=rb){Reject(rb,"native joint missing");return null;}
   Job job=new Job{Bot=bot,Panel=c,Owner=owner,Body=rb,Grab=grab,Hinge=hinge,Joint=joint,Category=category,StartRotation=rb.rotation,StartPosition=rb.position}; if(!FreeBody(job,out string rejected)){Reject(rb,rejected);return null;}
   // up is the direction the panel edge should move. It is world up for lids, chests and trunks,
@@ -154,7 +154,7 @@ sealed class AutoOpen {
   Vector3 eye=bot.Root.transform.position+Vector3.up*.55f,aim=TaskNavigation.Flat(target-eye);Job best=null;float score=float.PositiveInfinity;
   // Doors are considered only when stalled or when roughly ahead of the aim. Non-doors get a 0.25
   // distance penalty, so a door wins unless another panel is more than 0.25 closer.
-  foreach(Collider c in Physics.OverlapSphere(eye,1.85f,-1,QueryTriggerInteraction.Ignore))
+  foreach(Collider c in Physics.OverlapSphere(eye,OpenRules.Reach,-1,QueryTriggerInteraction.Ignore))
    { Job job=Candidate(c,bot,owner,eye,containers,carrying); if(job==null)continue; Vector3 side=TaskNavigation.Flat(c.ClosestPoint(eye)-eye); if(job.Category==1&&!stalled&&!(hasTarget&&aim.sqrMagnitude>=.04f&&Vector3.Dot(side.normalized,aim.normalized)>=.15f))continue; float candidate=Vector3.Distance(c.ClosestPoint(eye),eye)+(job.Category==1?0:.25f); if(candidate<score){score=candidate;best=job;}}
   // A more specific rejection reason already set during the scan is kept.
   if(best==null){if(Status=="Ready")Status="No nearby eligible physical hinge";return false;}
@@ -169,9 +169,9 @@ sealed class AutoOpen {
   point=from;if(!HostLevel()||hingeType==null||grabType==null)return false;
   Vector3 eye=from+Vector3.up*.55f,direction=TaskNavigation.Flat(target-from);float want=Mathf.Min(4f,direction.magnitude);
   // A target under 1.85 away is already within opening reach, so no approach point is needed.
-  if(want<1.85f)return false;Collider best=null;float first=want;Vector3 hitPoint=eye;foreach(RaycastHit hit in Physics.RaycastAll(eye,direction.normalized,want,-1,QueryTriggerInteraction.Ignore))
+  if(want<OpenRules.Reach)return false;Collider best=null;float first=want;Vector3 hitPoint=eye;foreach(RaycastHit hit in Physics.RaycastAll(eye,direction.normalized,want,-1,QueryTriggerInteraction.Ignore))
    { if(hit.collider==null||TaskNavigation.OwnerCollider(hit.transform,owner)||hit.distance>=first)continue;best=hit.collider;first=hit.distance;hitPoint=hit.point; }
-  if(best==null||first<=1.85f||!Resolve(best,out Rigidbody rb,out Component grab,out Component hinge))return false;
+  if(best==null||first<=OpenRules.Reach||!Resolve(best,out Rigidbody rb,out Component grab,out Component hinge))return false;
   if(OpenRules.Category(Name(rb.transform),hinge!=null)!=1||rb.isKinematic||Restricted(grab)||hinge==null)return false;
   if(GameBridge.Read(hinge,"closed") is bool closed&&!closed)return false;
   if(Restricted(hinge))return false;if(cooldown.TryGetValue(rb.GetInstanceID(),out float until)&&Time.unscaledTime<until)return false;
@@ -183,7 +183,7 @@ sealed class AutoOpen {
  /// The eight-second cooldown keeps Near and DoorApproach from picking the same body again
  /// immediately.
  /// </summary>
- internal void Cancel(int slot){ if(jobs.TryGetValue(slot,out Job job)){if(job.Body!=null)cooldown[job.Body.GetInstanceID()]=Time.unscaledTime+8f;jobs.Remove(slot);} }
+ internal void Cancel(int slot){ if(jobs.TryGetValue(slot,out Job job)){if(job.Body!=null)cooldown[job.Body.GetInstanceID()]=Time.unscaledTime+OpenRules.Retry;jobs.Remove(slot);} }
  internal void Clear(){jobs.Clear();cooldown.Clear();Array.Clear(due,0,due.Length);Status="Ready";}
  internal void FixedTick(Func<int,bool> canAct,Action<int> replan)
  { if(jobs.Count==0)return; bool level=HostLevel(); foreach(int slot in new List<int>(jobs.Keys)){Job job=jobs[slot]; float now=Time.unscaledTime; if(!level||!canAct(slot)||job.Bot==null||job.Bot.Root==null||job.Bot.IsHeld||job.Panel==null||Vector3.Distance(job.Panel.ClosestPoint(job.Bot.Root.transform.position+Vector3.up*.55f),job.Bot.Root.transform.position+Vector3.up*.55f)>2.6f){Status="Opening cancelled: lost reach or task";Cancel(slot);replan(slot);continue;}

@@ -95,7 +95,7 @@ internal sealed class CargoCarry
         if(body==null)return false;
         var local=BoundsFor(body);
         var half=local.extents*.9f;
-        if(Fragile){half.x=local.extents.x+.12f;half.z=local.extents.z+.12f;}
+        if(Fragile){half.x=local.extents.x+FragileDropRules.Clearance;half.z=local.extents.z+FragileDropRules.Clearance;}
         half.x=Mathf.Max(.025f,half.x);
         half.y=Mathf.Max(.025f,half.y);
         half.z=Mathf.Max(.025f,half.z);
@@ -198,14 +198,14 @@ internal sealed class CargoCarry
         var settledDropForce=Fragile&&lowering;
         if(settledDropForce)
         {
-            desired.x=CarryRules.DesiredSpeed(error.x,.22f);
-            desired.z=CarryRules.DesiredSpeed(error.z,.22f);
+            desired.x=CarryRules.DesiredSpeed(error.x,FragileDropRules.HorizontalSpeed);
+            desired.z=CarryRules.DesiredSpeed(error.z,FragileDropRules.HorizontalSpeed);
             var flatError=TaskNavigation.Flat(error);
             desired.y=FragileDropRules.VerticalSpeed(error.y,flatError.magnitude);
         }
         // Clamping the horizontal vector keeps diagonal moves from exceeding the cap.
         var flatDesired=Vector3.ClampMagnitude(new Vector3(desired.x,0,desired.z),
-            settledDropForce?.22f:lowering?.25f:horizontal);
+            settledDropForce?FragileDropRules.HorizontalSpeed:lowering?.25f:horizontal);
         desired.x=flatDesired.x;desired.z=flatDesired.z;
         // Desired velocity is scaled to a short look-ahead distance for the clearance checks: .24
         // for speeds above the default 1.3, otherwise .16.
@@ -241,7 +241,7 @@ internal sealed class CargoCarry
                 desired.y=Mathf.Min(0,desired.y);
                 // Raising gravity.y by .65 weakens the upward compensation, leaving a net .65
                 // downward acceleration that seats the prop gently.
-                gravity.y+=.65f;
+                gravity.y+=FragileDropRules.SeatingAcceleration;
             }
         }
         var force=new Vector3(

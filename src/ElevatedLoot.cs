@@ -26,7 +26,7 @@ namespace VelriRix
       // An item whose bounds bottom is not raised above the floor needs only to be within 2.2 of
       // the floor point plus one clear line from 0.42 above the floor to its centre of mass.
       if (!ElevatedRules.IsElevated(b.min.y, floor.y))
-        return Vector3.Distance(floor, target) <= 2.2f && TaskNavigation.Clear(
+        return Vector3.Distance(floor, target) <= CarryRules.ApproachDistance && TaskNavigation.Clear(
           floor + Vector3.up * 0.42f, target, owner, body.transform, 0.08f);
       if (!ElevatedRules.InReach(TaskNavigation.Flat(target - floor).magnitude,
         target.y - floor.y))
@@ -94,7 +94,7 @@ namespace VelriRix
       // Carry height is 0.85 plus the item's half height and the offset of its bounds centre from
       // its centre of mass, at least 0.08; half height 0.3 with offset 0.1 gives 1.25 above the
       // floor.
-      carry = floor + Vector3.up * (0.85f + Mathf.Max(0.08f,
+      carry = floor + Vector3.up * (CarryRules.LiftClearance + Mathf.Max(0.08f,
         b.extents.y + Mathf.Abs(b.center.y - target.y)));
       if (!Reach(owner, floor, body, b) || !ElevatedRules.IsElevated(b.min.y, floor.y))
         return false;

@@ -326,10 +326,10 @@ namespace VelriRix
                 break;
             case CompanionKind.GhostCompanion:
                 chassis.localPosition = new Vector3(0, .09f * Mathf.Sin(t * 2.7f), 0);
-                for (int ring = 0; ring < 9; ring++) 
-                for (int segment = 0; segment < 36; segment++) 
+                for (int ring = 0; ring < GhostRings; ring++) 
+                for (int segment = 0; segment < GhostSegments; segment++) 
                 { 
-                    int index = ring * 36 + segment; 
+                    int index = ring * GhostSegments + segment; 
                     var point = ghostRest[index]; 
                     // The fold is 1 at ring 0, .25 at ring 4 and 0 at ring 8, so the hem ripples
                     // and trails the most while the top stays still.
@@ -337,7 +337,7 @@ namespace VelriRix
                     // segment × 6π / 36 fits three full sine waves around the hem. The vertical
                     // ripple peaks at .08, and the hem shifts back along z by .12 while moving or
                     // .025 when idle.
-                    float wave = Mathf.Sin(segment * 6 * Mathf.PI / 36 + t * (moving ? 7 : 3)); 
+                    float wave = Mathf.Sin(segment * 6 * Mathf.PI / GhostSegments + t * (moving ? 7 : 3)); 
                     point.y += wave * .08f * fold; 
                     point.z -= fold * (moving ? .12f : .025f); 
                     ghostVertices[index] = point; 
