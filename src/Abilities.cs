@@ -622,8 +622,8 @@ namespace VelriRix
             // The pace-based acceleration limit applies only to free carry; queueing, recovery,
             // stopping and other phases use a gentle 1.3. The pace-based lift limit applies only
             // to ordinary floor lifts, and shelf lifts stay at 0.85.
-            bool erratic = cargoPhase == CargoPhase.Carry && !deliveryWaiting && !recovering && !stopRequested;
-            float maxAcceleration = erratic ? AutoLootPace.ServoCarry(speed) : 1.3f;
+            bool freeCarry = cargoPhase == CargoPhase.Carry && !deliveryWaiting && !recovering && !stopRequested;
+            float maxAcceleration = freeCarry ? AutoLootPace.ServoCarry(speed) : 1.3f;
             float maxLift = cargoPhase == CargoPhase.Lift && !elevatedPickup ? AutoLootPace.OrdinaryLift(speed) : 0.85f;
             suspension.Tick(maxAcceleration, maxLift);
         }
@@ -2027,20 +2027,20 @@ namespace VelriRix
             // A map-wide search considers every registered valuable; the radius
             // still counts the nearby ones for diagnostics.
             float searchRange = MapWide ? Mathf.Infinity : radius;
-            Component bestHealth = null; Rigidbody bestCargo = null; int total = 0, nearby = 0, count = 0;
+            Component bestValuable = null; Rigidbody bestCargo = null; int total = 0, nearby = 0, count = 0;
             Dictionary<string, int> skipped = new Dictionary<string, int>();
             foreach (UnityEngine.Object raw in Autonomous ? lootIndex.Read(type) : UnityEngine.Object.FindObjectsOfType(type))
             {
-                if (!(raw is Component health) || health == null) continue;
+                if (!(raw is Component valuable) || valuable == null) continue;
                 total++;
-                float distance = Vector3.Distance(health.transform.position, origin);
+                float distance = Vector3.Distance(valuable.transform.position, origin);
                 if (distance <= radius) nearby++;
                 // Outside map-wide mode this discards valuables beyond 25 m (18 m for manual
                 // modes).
                 if (!AutoLootRules.InSearchRange(MapWide, distance, radius)) continue;
-                Rigidbody body = SafeCargo(health, authority, out string why);
+                Rigidbody body = SafeCargo(valuable, authority, out string why);
                 if (body == null) { skipped[why] = skipped.TryGetValue(why, out int n) ? n + 1 : 1; continue; }
-                if (rejected.TryGetValue(health.GetInstanceID(), out float until) && Time.unscaledTime < until) continue;
+                if (rejected.TryGetValue(valuable.GetInstanceID(), out float until) && Time.unscaledTime < until) continue;
                 if (Autonomous)
                 {
                     // Autonomous filters: items another worker owns, items deferred in the party,
@@ -2051,14 +2051,14 @@ namespace VelriRix
                     if (Live(extraction))
                     {
                         // Already at the active extraction this round.
-                        if (delivered.Contains(health.GetInstanceID()) && Vector3.Distance(body.worldCenterOfMass, extraction.transform.position) < 3f) continue;
+                        if (delivered.Contains(valuable.GetInstanceID()) && Vector3.Distance(body.worldCenterOfMass, extraction.transform.position) < 3f) continue;
                         if (AutoLootRules.AlreadyNearExtraction(
                                 TaskNavigation.Flat(body.worldCenterOfMass - extraction.transform.position).magnitude,
                                 Mathf.Abs(body.worldCenterOfMass.y - extraction.transform.position.y))) continue;
                     }
                     else if (AutoLootRules.SkipStaged(
                         false,
-                        staged.Contains(health.GetInstanceID())) ||
+                        staged.Contains(valuable.GetInstanceID())) ||
                         !StageAllowed) continue;
                 }
                 // count tallies eligible items before the distance cut, so it can exceed the items
@@ -2068,17 +2068,17 @@ namespace VelriRix
                 // searchRange shrinks to the best distance so far, which leaves the nearest centre
                 // of mass as the winner.
                 if (cargoDistance >= searchRange) continue;
-                searchRange = cargoDistance; bestHealth = health; bestCargo = body;
+                searchRange = cargoDistance; bestValuable = valuable; bestCargo = body;
             }
             List<string> reasons = new List<string>();
             foreach (KeyValuePair<string, int> kv in skipped) reasons.Add(kv.Key + "=" + kv.Value);
             ScanDetail = "loot " + count + " eligible / " + nearby + " nearby / " + total + " total" +
                 (reasons.Count > 0 ? " (" + string.Join(", ", reasons) + ")" : "") +
-                (bestHealth != null ? " target=" + bestHealth.gameObject.name + " (" + searchRange.ToString("0.0") + "m)" : "");
-            if (Autonomous && bestCargo != null && !party.Claim(bestCargo.GetInstanceID(), worker)) { bestHealth = null; bestCargo = null; }
+                (bestValuable != null ? " target=" + bestValuable.gameObject.name + " (" + searchRange.ToString("0.0") + "m)" : "");
+            if (Autonomous && bestCargo != null && !party.Claim(bestCargo.GetInstanceID(), worker)) { bestValuable = null; bestCargo = null; }
             failedPickupSpots.Clear();
             pickupPlanUntil = 0f;
-            loot = bestHealth; cargo = bestCargo;
+            loot = bestValuable; cargo = bestCargo;
             claimedBody = bestCargo != null ? bestCargo.GetInstanceID() : 0;
             approachValid = false;
             nextApproach = 0f;

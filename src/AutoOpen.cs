@@ -204,5 +204,5 @@ sealed class AutoOpen {
    if(arm.magnitude<.035f){Cancel(slot);replan(slot);continue;} Vector3 swing=Vector3.Cross(axis,arm).normalized;
    // WakeUp makes a sleeping body respond. The OpenRules.EdgeForce result is applied at the lever
    // along the swing tangent.
-   float tangentialSpeed=Vector3.Dot(job.Body.GetPointVelocity(lever),swing); float torque=OpenRules.EdgeForce(job.Body.mass,tangentialSpeed,arm.magnitude); job.Body.WakeUp();job.Body.AddForceAtPosition(swing*torque,lever,ForceMode.Force);} }}
+   float tangentialSpeed=Vector3.Dot(job.Body.GetPointVelocity(lever),swing); float force=OpenRules.EdgeForce(job.Body.mass,tangentialSpeed,arm.magnitude); job.Body.WakeUp();job.Body.AddForceAtPosition(swing*force,lever,ForceMode.Force);} }}
 }

@@ -17,7 +17,7 @@ internal sealed class BotCape
     /// The grid is 9 columns by 13 rows, so each face has 117 vertices.
     /// </summary>
     private const int Columns = 9, Rows = 13, Count = Columns * Rows;
-    private readonly GameObject obj;
+    private readonly GameObject cape;
     private readonly Mesh mesh;
     private readonly Material material;
     private readonly CompanionKind kind;
@@ -31,7 +31,7 @@ internal sealed class BotCape
     internal BotCape(Transform parent, CompanionKind kind, Material material)
     {
         this.kind = kind; this.material = material;
-        obj = new GameObject("Companion Cape"); obj.transform.SetParent(parent, false);
+        cape = new GameObject("Companion Cape"); cape.transform.SetParent(parent, false);
         mesh = new Mesh { name = "VelriRix animated cape" }; mesh.MarkDynamic();
         var t = new List<int>(Rows * (Columns - 1) * 12);
         for (var r = 0; r < Rows - 1; r++)
@@ -48,16 +48,16 @@ internal sealed class BotCape
         // Vertices are filled and assigned before the triangles, so every index already refers to
         // an existing vertex.
         UpdateVertices(0f); mesh.vertices = vertices; mesh.triangles = t.ToArray(); mesh.RecalculateNormals(); mesh.RecalculateBounds();
-        obj.AddComponent<MeshFilter>().sharedMesh = mesh;
-        obj.AddComponent<MeshRenderer>().sharedMaterial = material;
+        cape.AddComponent<MeshFilter>().sharedMesh = mesh;
+        cape.AddComponent<MeshRenderer>().sharedMaterial = material;
         // Caching the colour lets Set write the material only when the tint actually changes.
         color = material.color;
     }
     internal void Set(bool enabled, Color tint)
     {
         // Unity reports a destroyed object as null, so calls after Dispose do nothing.
-        if (obj == null) return;
-        if (obj.activeSelf != enabled) obj.SetActive(enabled);
+        if (cape == null) return;
+        if (cape.activeSelf != enabled) cape.SetActive(enabled);
         if (tint != color) { color = tint; material.color = tint; }
     }
     private void UpdateVertices(float t)
@@ -96,7 +96,7 @@ internal sealed class BotCape
     }
     internal void Animate(float time, bool moving)
     {
-        if (obj == null || !obj.activeSelf) return;
+        if (cape == null || !cape.activeSelf) return;
         // At 3 units per second, a full change between rest and moving takes about a third of a
         // second.
         wind = Mathf.MoveTowards(wind, moving ? 1f : 0f, Time.deltaTime * 3f);
@@ -104,5 +104,5 @@ internal sealed class BotCape
         // lighting and culling in step with the sway.
         UpdateVertices(time); mesh.vertices = vertices; mesh.RecalculateNormals(); mesh.RecalculateBounds();
     }
-    internal void Dispose() { if (obj != null) UnityEngine.Object.Destroy(obj); if (mesh != null) UnityEngine.Object.Destroy(mesh); }
+    internal void Dispose() { if (cape != null) UnityEngine.Object.Destroy(cape); if (mesh != null) UnityEngine.Object.Destroy(mesh); }
 }

@@ -81,14 +81,13 @@ internal sealed class BotGrab
                 GrabRules.Visible(distance, bestDistance)) { bestDistance = distance; best = i; }
         return best;
     }
-    private float Radius => bodyRadius;
     /// <summary>
     /// A floor counts only if it is found, lies at most .12 above the position, and is standable
     /// for the held body's radius.
     /// </summary>
     private bool SafeFloor(Vector3 pos, Transform owner, out Vector3 floor) =>
         TaskNavigation.Ground(pos, owner, out floor) && floor.y <= pos.y + .12f &&
-        TaskNavigation.Standable(floor, owner, null, Radius);
+        TaskNavigation.Standable(floor, owner, null, bodyRadius);
     internal bool Begin(MiniBot bot, Ray ray, Transform owner)
     {
         if (Active || !BoundsFor(bot, out var bounds)) return false;
@@ -123,12 +122,12 @@ internal sealed class BotGrab
                 var a = i * Mathf.PI / 4f;
                 var candidate = pos + new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a)) * .65f;
                 if (SafeFloor(candidate, owner, out var floor) && TaskNavigation.Clear(pos + offset,
-                    floor + offset, owner, null, Radius)) { landing = floor; found = true; break; }
+                    floor + offset, owner, null, bodyRadius)) { landing = floor; found = true; break; }
             }
             // The last fallback is the most recent safe floor, if it is within 3 and clear;
             // otherwise the bot is let go in place without lowering.
             if (!found && hasSafe && Vector3.Distance(pos, lastSafe) < 3f && TaskNavigation.Clear(
-                pos + offset, lastSafe + offset, owner, null, Radius)) landing = lastSafe;
+                pos + offset, lastSafe + offset, owner, null, bodyRadius)) landing = lastSafe;
             else if (!found) { Clear(); return; }
         }
         lowering = true;
@@ -147,7 +146,7 @@ internal sealed class BotGrab
         {
             // The bot descends at 2.1 per second; a blocked sweep ends the carry where it stands.
             var pos = Vector3.MoveTowards(t.position, landing, 2.1f * dt);
-            if (TaskNavigation.Clear(t.position + offset, pos + offset, owner, null, Radius)) t.position = pos;
+            if (TaskNavigation.Clear(t.position + offset, pos + offset, owner, null, bodyRadius)) t.position = pos;
             else { Clear(); return; }
             if (Vector3.Distance(t.position, landing) < .035f) { t.position = landing; Clear(); }
             return;
@@ -155,7 +154,7 @@ internal sealed class BotGrab
         var ray = Aim(camera); var goal = ray.GetPoint(holdDistance);
         // Each sphere-cast hit pulls the goal back to .06 short of it, but never nearer than .2 to
         // the eye and never beyond the current goal, so the nearest hit wins.
-        foreach (var h in Physics.SphereCastAll(ray.origin, Radius, ray.direction, holdDistance,
+        foreach (var h in Physics.SphereCastAll(ray.origin, bodyRadius, ray.direction, holdDistance,
             Physics.AllLayers, QueryTriggerInteraction.Ignore))
         {
             if (h.collider == null || TaskNavigation.OwnerCollider(h.transform, owner))
@@ -166,7 +165,7 @@ internal sealed class BotGrab
         var root = goal - offset;
         // The bot moves at up to 8 per second; a blocked sweep leaves it in place for that frame.
         var proposed = Vector3.MoveTowards(t.position, root, 8f * dt);
-        if (TaskNavigation.Clear(t.position + offset, proposed + offset, owner, null, Radius)) t.position = proposed;
+        if (TaskNavigation.Clear(t.position + offset, proposed + offset, owner, null, bodyRadius)) t.position = proposed;
         // If the bot lags more than 4.5 from the eye, for example when it is caught behind
         // geometry, it is released.
         if (Vector3.Distance(t.position + offset, ray.origin) > GrabRules.Reach + 1f) { Release(owner); return; }

@@ -195,8 +195,8 @@ internal sealed class CargoCarry
             CarryRules.DesiredSpeed(error.z,lowering?.25f:horizontal));
         // A fragile prop being lowered uses a .22 horizontal cap and takes its vertical speed from
         // the fragile rules, based on height error and horizontal distance.
-        var settledDropForce=Fragile&&lowering;
-        if(settledDropForce)
+        var fragileLowering=Fragile&&lowering;
+        if(fragileLowering)
         {
             desired.x=CarryRules.DesiredSpeed(error.x,FragileDropRules.HorizontalSpeed);
             desired.z=CarryRules.DesiredSpeed(error.z,FragileDropRules.HorizontalSpeed);
@@ -205,18 +205,18 @@ internal sealed class CargoCarry
         }
         // Clamping the horizontal vector keeps diagonal moves from exceeding the cap.
         var flatDesired=Vector3.ClampMagnitude(new Vector3(desired.x,0,desired.z),
-            settledDropForce?FragileDropRules.HorizontalSpeed:lowering?.25f:horizontal);
+            fragileLowering?FragileDropRules.HorizontalSpeed:lowering?.25f:horizontal);
         desired.x=flatDesired.x;desired.z=flatDesired.z;
         // Desired velocity is scaled to a short look-ahead distance for the clearance checks: .24
         // for speeds above the default 1.3, otherwise .16.
-        var inertiaCompensation=horizontal>1.3f?.24f:.16f;
-        var delivered=desired*inertiaCompensation;
+        var lookAhead=horizontal>1.3f?.24f:.16f;
+        var lookAheadStep=desired*lookAhead;
         Blocked=HorizontalBlocked=false;
         // Vertical and horizontal moves are checked separately, so a blocked lift still allows a
         // sideways move, and the reverse.
-        if(Mathf.Abs(delivered.y)>.005f&&!ClearStep(new Vector3(0,delivered.y,0)))
+        if(Mathf.Abs(lookAheadStep.y)>.005f&&!ClearStep(new Vector3(0,lookAheadStep.y,0)))
         {desired.y=0;Blocked=true;}
-        if(flatDesired.sqrMagnitude>.001f&&!ClearStep(flatDesired*inertiaCompensation))
+        if(flatDesired.sqrMagnitude>.001f&&!ClearStep(flatDesired*lookAhead))
         {
             desired.x=0;desired.z=0;Blocked=HorizontalBlocked=true;
         }
@@ -224,7 +224,7 @@ internal sealed class CargoCarry
         float gap;
         // A non-fragile prop being lowered within .4 horizontally and at most .14 above support
         // stops moving sideways and descends at no more than .12.
-        var support=!settledDropForce&&lowering&&flat.magnitude<=.4f&&Support(out gap)&&gap<=.14f;
+        var support=!fragileLowering&&lowering&&flat.magnitude<=.4f&&Support(out gap)&&gap<=.14f;
         if(support)
         {
             desired.y=Mathf.Clamp(desired.y,-.12f,body.useGravity?0f:-.035f);
@@ -233,7 +233,7 @@ internal sealed class CargoCarry
         // On support the gravity term is zeroed, so the force no longer cancels gravity and the
         // prop settles under its own weight.
         var gravity=body.useGravity&&!support?Physics.gravity:Vector3.zero;
-        if(settledDropForce&&Support(out var restingGap))
+        if(fragileLowering&&Support(out var restingGap))
         {
             flat=TaskNavigation.Flat(error);
             if(FragileDropRules.MaySeat(flat.magnitude,restingGap))
@@ -252,7 +252,7 @@ internal sealed class CargoCarry
         body.WakeUp();body.AddForce(force,ForceMode.Acceleration);
         // Torque opposes spin at 3 times angular velocity, capped at 7; a fragile drop uses 8
         // times, capped at 12.
-        body.AddTorque(Vector3.ClampMagnitude(-body.angularVelocity*(settledDropForce?8f:3f),
-            settledDropForce?12f:7f),ForceMode.Acceleration);
+        body.AddTorque(Vector3.ClampMagnitude(-body.angularVelocity*(fragileLowering?8f:3f),
+            fragileLowering?12f:7f),ForceMode.Acceleration);
     }
 }

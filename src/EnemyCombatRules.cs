@@ -203,9 +203,9 @@ namespace VelriRix
       if (c == null || !c.enabled || !c.gameObject.activeInHierarchy || c.isTrigger ||
         Vector3.Distance(c.bounds.center, Center) > 4f)
         return false;
-      Type aim = GameBridge.Find("EnemyBombThrowerHead");
-      return (aim == null || !typeof(Component).IsAssignableFrom(aim) ||
-        c.GetComponentInParent(aim) == null) && (c is BoxCollider || c is SphereCollider ||
+      Type head = GameBridge.Find("EnemyBombThrowerHead");
+      return (head == null || !typeof(Component).IsAssignableFrom(head) ||
+        c.GetComponentInParent(head) == null) && (c is BoxCollider || c is SphereCollider ||
         c is CapsuleCollider || c is MeshCollider mesh && mesh.convex);
     }
 

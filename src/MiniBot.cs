@@ -467,7 +467,7 @@ namespace VelriRix
             var normals = new List<Vector3>(); 
             var outer = new List<int>(); 
             var cap = new List<int>(); 
-            var earHole = new Vector3(0, 0, .2f); 
+            var center = new Vector3(0, 0, .2f); 
             const float radius = .45f;
             for (int ring = 0; ring <= 11; ring++)
             { 
@@ -480,12 +480,12 @@ namespace VelriRix
                     Vector3 normal = new Vector3(Mathf.Cos(latitude) * Mathf.Cos(angle), 
                         (top ? 1 : -1) * Mathf.Sin(latitude), Mathf.Cos(latitude) * Mathf.Sin(angle)); 
                     normals.Add(normal);
-                    points.Add(earHole + normal * radius); 
+                    points.Add(center + normal * radius); 
                 } 
             }
             // The skin vertices take indices 0–479 and the pole takes index 480.
-            int middle = points.Count; 
-            points.Add(earHole + (top ? Vector3.up : Vector3.down) * radius); 
+            int pole = points.Count; 
+            points.Add(center + (top ? Vector3.up : Vector3.down) * radius); 
             normals.Add(top ? Vector3.up : Vector3.down);
             for (int ring = 0; ring < 11; ring++) 
                 for (int segment = 0; segment < 40; segment++)
@@ -500,7 +500,7 @@ namespace VelriRix
             for (int segment = 0; segment < 40; segment++) 
             { 
                 int first = 11 * 40 + segment, second = 11 * 40 + (segment + 1) % 40; 
-                Tri(outer, points, first, second, middle, normals[first] + normals[second] + normals[middle]); 
+                Tri(outer, points, first, second, pole, normals[first] + normals[second] + normals[pole]); 
             }
             // The disc faces into the sphere, toward the open side: down for the top half and up
             // for the bottom half.
@@ -514,7 +514,7 @@ namespace VelriRix
                 normals.Add(inwardCap); 
             } 
             int capCenter = points.Count; 
-            points.Add(earHole); 
+            points.Add(center); 
             normals.Add(inwardCap); 
             for (int segment = 0; segment < 40; segment++) 
                 Tri(cap, points, capCenter, capRings + segment, capRings + (segment + 1) % 40, inwardCap);

@@ -195,11 +195,11 @@ namespace VelriRix
                     // The carrier cap is clamped to 1..6 however the config value was edited; for
                     // example, 0 becomes 1 and 9 becomes 6.
                     worker.ConcurrentCarriers = Mathf.Clamp(maxCarriers.Value, 1, 6);
-                    var soloHazard = solo[b];
-                    soloHazard.Clear(); soloHazard.Add(bots[b]);
+                    var soloBots = solo[b];
+                    soloBots.Clear(); soloBots.Add(bots[b]);
                     // A bot that is being held by the player is not given task updates, so its
                     // controller cannot move it out of the player's hands.
-                    try { if (!bots[b].IsHeld) worker.Update(owner, soloHazard, jumps[b].Active, null); }
+                    try { if (!bots[b].IsHeld) worker.Update(owner, soloBots, jumps[b].Active, null); }
                     catch (Exception ex) { WorkerFault(b, "task update", ex); continue; }
                     activeAny |= worker.Autonomous;
                 }
