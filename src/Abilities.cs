@@ -11,7 +11,6 @@
  */
 using BepInEx;
 using BepInEx.Configuration;
-using VelriRix;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -147,10 +147,10 @@ namespace VelriRix
         object centerObject = GameBridge.Read(source, "CenterTransform") ??
           GameBridge.Read(source, "centerTransform");
         Transform center = centerObject as Transform;
-        if (center == null || center == null)
+        if (center == null)
         {
           Component component = centerObject as Component;
-          return component == null || component == null ? source.transform.position :
+          return component == null ? source.transform.position :
             component.transform.position;
         }
         return center.position;

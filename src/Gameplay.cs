@@ -146,7 +146,7 @@ namespace VelriRix
         /// <summary>
         /// True only for a boxed true; null and non-bool values count as false.
         /// </summary>
-        internal static bool Bool(object o) => o is bool && (bool)o;
+        internal static bool Bool(object o) => o is bool b && b;
 
         /// <summary>
         /// Returns null when there is no active avatar instance, when in a room the view reports

@@ -34,7 +34,7 @@ namespace VelriRix
             internal readonly int X, Z;
             internal Cell(int x, int z) { X = x; Z = z; }
             public bool Equals(Cell b) => X == b.X && Z == b.Z;
-            public override bool Equals(object b) => b is Cell && Equals((Cell)b);
+            public override bool Equals(object b) => b is Cell other && Equals(other);
             public override int GetHashCode() => X * 397 ^ Z;
         }
 
@@ -431,7 +431,7 @@ namespace VelriRix
             const int triedLimit = 24;
             // Only the 24 nearest candidates are tried per call; farther ones wait for a later
             // call, after nearer ones are deferred or visited.
-            for (int i = 0; i < System.Math.Min(sorted.Count, triedLimit); i++)
+            for (int i = 0; i < Math.Min(sorted.Count, triedLimit); i++)
             {
                 var k = sorted[i].Key; Vector3 first = sorted[i].Value;
                 // Raw points may lie inside walls or on decorative geometry.

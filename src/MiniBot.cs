@@ -473,7 +473,7 @@ namespace VelriRix
             { 
                 // The latitude is ring × (π/2) / 12, so ring 11 is at 82.5° and the pole vertex
                 // added after the loop covers the last 7.5°.
-                float latitude = (float)Math.PI / 2 * ring / 12; 
+                float latitude = Mathf.PI / 2 * ring / 12; 
                 for (int segment = 0; segment < 40; segment++)
                 { 
                     float angle = Mathf.PI * 2 * segment / 40; 

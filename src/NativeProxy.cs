@@ -16,8 +16,8 @@ internal sealed class NativeProxy {
  /// True only in a Photon room as master client when the game's static RunIsLevel returns true; an
  /// exception from that call counts as false.
  /// </summary>
- internal bool Available{get{photon=photon??GameBridge.Find("Photon.Pun.PhotonNetwork"); if(!GameBridge.Bool(GameBridge.Read(photon,"InRoom")) || !GameBridge.Bool(GameBridge.Read(photon,"IsMasterClient"))) return false; MethodInfo m=GameBridge.Find("SemiFunc")?.GetMethod("RunIsLevel",BindingFlags.Static|BindingFlags.Public|BindingFlags.NonPublic,null,Type.EmptyTypes,null); object v=null; bool b=false; try{return m!=null&&(v=m.Invoke(null,null)) is bool&&(b=(bool)v);}catch{return false;}}}
- private static bool IsFalse(object o){return o is bool&&!(bool)o;}
+ internal bool Available{get{photon=photon??GameBridge.Find("Photon.Pun.PhotonNetwork"); if(!GameBridge.Bool(GameBridge.Read(photon,"InRoom")) || !GameBridge.Bool(GameBridge.Read(photon,"IsMasterClient"))) return false; MethodInfo m=GameBridge.Find("SemiFunc")?.GetMethod("RunIsLevel",BindingFlags.Static|BindingFlags.Public|BindingFlags.NonPublic,null,Type.EmptyTypes,null); try{return m!=null&&m.Invoke(null,null) is bool b&&b;}catch{return false;}}}
+ private static bool IsFalse(object o){return o is bool b&&!b;}
  /// <summary>
  /// A drone qualifies only if its body is active and non-kinematic, its view is locally owned with
  /// a positive ID, its grab, toggle and equip flags read as real false values, it is not dead,

@@ -180,8 +180,7 @@ namespace VelriRix
                         // pruned below.
                         if (seen.Count >= 16) break;
                         object actor = GameBridge.Read(player, "ActorNumber");
-                        if (!(actor is int)) continue;
-                        int id = (int)actor;
+                        if (!(actor is int id)) continue;
                         seen.Add(id);
                         object properties = GameBridge.Read(player, "CustomProperties");
                         string value = null;
@@ -414,7 +413,7 @@ namespace VelriRix
                 object result = method.Invoke(player, args);
                 // A false boolean result reports failure, while a void or non-boolean result
                 // counts as success; with no matching overload the method returns false.
-                return !(result is bool) || (bool)result;
+                return !(result is bool succeeded) || succeeded;
             }
             return false;
         }
