@@ -986,7 +986,7 @@ namespace VelriRix
                     requested && stay ? "ACTIVE" : requested ? "COMMAND" : "SUMMON FIRST",
                     "RETURN", requested ? "REMOVE" : "CREATE", OnOff(p.Cape.Value), OnOff(p.Scout.Value),
                     OnOff(p.Lamp.Value), OnOff(p.AutoRecall.Value), p.AllCompanions.Value ? "6 SELECTED" : "SQUAD",
-                    "MODEL " + (((int)p.Kind + 1) % CompanionCatalog.Names.Length + 1), "MODEL " + (((int)p.Kind + 5) % CompanionCatalog.Names.Length + 1),
+                    "MODEL " + (((int)p.Kind + 1) % CompanionCatalog.Names.Length + 1), "MODEL " + (((int)p.Kind + CompanionCatalog.Names.Length - 1) % CompanionCatalog.Names.Length + 1),
                     combat.IsHost ? (combat.Active ? "ON" : combat.Status) : "HOST ONLY",
                     "SLOT " + ((Mathf.Clamp(selection.Value, 0, 2) + 2) % 3 + 1), OnOff(p.Glow.Value),
                     OnOff(p.Hat.Value), OnOff(hud.Value), p.Speed.Value.ToString("0.0") + " +1",
